@@ -220,7 +220,7 @@ public partial class App : Application
         // The main queue's schedule is ignored here. Any queue with a WhenFinished action still
         // counts, even the main one.
         bool hadOne = Queues.Queues.Any(q => (!q.IsMain
-            && (q.Schedule.StartEnabled || q.Schedule.StopEnabled)) || q.WhenFinished != WhenFinished.Nothing);
+            && (q.Schedule.StartEnabled || q.Schedule.StopEnabled)) || q.WhenFinished != QueueFinishAction.None);
         if (!hadOne)
         {
             return;

@@ -1,5 +1,3 @@
-using MeldeRen.Core.Classification;
-
 namespace MeldeRen.Core.Config;
 
 /// <summary>

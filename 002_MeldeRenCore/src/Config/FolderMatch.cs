@@ -1,5 +1,4 @@
 using MeldeRen.Core.Config;
-using MeldeRen.Core.Helpers;
 
 namespace MeldeRen.Core.Config;
 

@@ -74,8 +74,8 @@ public static partial class FolderUi
 
     /// <summary>De dónde vino la descarga, según cómo se pidió — uno de los datos con los que deciden
     /// las reglas de las carpetas (<see cref="FolderRules"/>).</summary>
-    public static DownloadSource SourceOf(DownloadRequest r) => r.Kind == DownloadKind.Media ? DownloadSource.Media
-        : r.FromBrowser ? DownloadSource.Browser : DownloadSource.OpenedLink;
+    public static DownloadSource SourceOf(DownloadRequest r) => r.Kind == DownloadKind.Media ? DownloadSource.Video
+        : r.FromBrowser ? DownloadSource.Browser : DownloadSource.Manual;
 
     /// <summary>Los datos con los que las reglas (<see cref="FolderRules"/>) deciden la carpeta de un
     /// archivo. El tamaño que se da manda sobre el que ya se conocía del pedido.</summary>

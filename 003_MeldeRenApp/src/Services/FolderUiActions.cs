@@ -51,7 +51,7 @@ public static partial class FolderUi
                 uri is not null ? FileNames.FromUrl(uri) ?? uri.Host : text,
                 uri,
                 null,
-                browser.IsChecked == true ? DownloadSource.Browser : DownloadSource.OpenedLink,
+                browser.IsChecked == true ? DownloadSource.Browser : DownloadSource.Manual,
                 System.DateTime.Now,
                 null);
 
