@@ -14,14 +14,14 @@ public static class ExtensionDetector
     /// Any of these IDs counts for every Chromium browser, so a Chrome-store ID found in an Edge or
     /// Brave profile also returns true.
     /// </summary>
-    static readonly string[] ChromiumIds =
+    internal static readonly string[] ChromiumIds =
     {
         "bdcajoipbdcjbldkhpgnlaamodncobgk", // Chrome
         "ebjnleomefocpjjkhhcialamideijjdc", // Edge
         "ajldfkhhkopecgegbeigchfhplcijmah", // Brave
     };
 
-    static readonly string[] FirefoxIds = { "melderen@zalnenix.tech", "melderen@melderen.local" };
+    internal static readonly string[] FirefoxIds = { "melderen@zalnenix.tech", "melderen@melderen.local" };
 
     /// <summary>Checks all profiles for the extension that matches
     /// <paramref name="browser"/> ("chrome", "edge", "brave", "firefox").</summary>
