@@ -57,10 +57,8 @@ public enum DownloadStatus
 }
 
 /// <summary>Un tramo del archivo y cuánto de él ya está escrito.</summary>
-public sealed record SegmentState(long Start, long Length, long Done)
-{
-    public bool IsComplete => Done >= Length;
-}
+/// <remarks>Length -1: el servidor no dijo el tamaño, el tramo sigue hasta el final.</remarks>
+public sealed record SegmentState(long Start, long Length, long Done);
 
 /// <summary>Un fallo de la descarga con su mensaje ya explicado.</summary>
 public class DownloadException(string message, string? code = null, Exception? inner = null)
