@@ -63,6 +63,18 @@ public sealed class DownloadManager : IDisposable
         }
     }
 
+    /// <summary>Mientras está puesto (tope de datos alcanzado) no arranca ninguna de las que esperan.</summary>
+    internal bool Held
+    {
+        get => _held;
+        set
+        {
+            _held = value;
+            Pump();
+        }
+    }
+    bool _held;
+
     public IReadOnlyList<DownloadTask> Tasks { get { lock (_lock) return _tasks.ToList(); } }
 
     /// <summary>Las que la última vez quedaron bajando o esperando.</summary>
@@ -114,7 +126,7 @@ public sealed class DownloadManager : IDisposable
             DownloadTask? next;
             lock (_lock)
             {
-                if (_disposed) return;
+                if (_disposed || _held) return;
                 int running = _tasks.Count(t => t.IsRunning);
                 next = _waiting.FirstOrDefault();
                 if (next is null || (_maxActive > 0 && running >= _maxActive)) return;

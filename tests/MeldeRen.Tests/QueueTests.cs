@@ -1,0 +1,168 @@
+using MeldeRen.Core.Download;
+using MeldeRen.Core.Queue;
+using static MeldeRen.Tests.EngineTests;
+
+namespace MeldeRen.Tests;
+
+public class QueueTests
+{
+    static async Task Until(Func<bool> done, int seconds = 30)
+    {
+        var end = DateTime.UtcNow.AddSeconds(seconds);
+        while (!done())
+        {
+            if (DateTime.UtcNow > end) throw new TimeoutException();
+            await Task.Delay(20);
+        }
+    }
+
+    static LocalServer Slow(byte[] data, int delayMs = 15) => new((me, ctx) => me.Serve(ctx, data, chunk: 16 * 1024, delayMs: delayMs));
+
+    [Fact]
+    public async Task QueueWithMaxActiveOne_RunsInTurn_AndFinishesOnce()
+    {
+        var data = Data(200 * 1024);
+        using var srv = Slow(data, 5);
+        var (m, store, dir) = NewManager();
+        var queues = new QueueManager(m, store, null);
+        var q = queues.Create("Noche");
+        int finished = 0, most = 0;
+        queues.QueueFinished += f => { if (f.Id == q.Id) Interlocked.Increment(ref finished); };
+        m.TaskStatusChanged += _ => { lock (queues) most = Math.Max(most, m.Tasks.Count(t => t.IsRunning)); };
+        var tasks = Enumerable.Range(1, 3).Select(i =>
+        {
+            var t = m.Add(new DownloadRequest { Url = srv.Url($"f{i}.bin"), Directory = dir }, autoStart: false);
+            queues.Add(t, q.Id);
+            return t;
+        }).ToList();
+        Assert.All(tasks, t => Assert.Equal(DownloadStatus.Paused, t.Status));
+
+        queues.Start(q.Id);
+        await Until(() => finished > 0);
+        await Task.Delay(300);
+        Assert.Equal(1, finished);
+        Assert.Equal(1, most);
+        Assert.False(queues.IsRunning(q.Id));
+        Assert.All(tasks, t => Assert.Equal(data, File.ReadAllBytes(t.State.FilePath!)));
+    }
+
+    [Fact]
+    public async Task MaxActiveCap_HoldsForUnlimitedQueue()
+    {
+        var data = Data(150 * 1024);
+        using var srv = Slow(data);
+        var (m, store, dir) = NewManager();
+        var queues = new QueueManager(m, store, null) { MaxActiveCap = 2 };
+        var q = queues.Create("Todo") with { MaxActive = 0 };
+        queues.Save(q);
+        int most = 0;
+        m.TaskStatusChanged += _ => { lock (queues) most = Math.Max(most, m.Tasks.Count(t => t.IsRunning)); };
+        for (int i = 0; i < 4; i++)
+            queues.Add(m.Add(new DownloadRequest { Url = srv.Url($"c{i}.bin"), Directory = dir }, false), q.Id);
+        bool done = false;
+        queues.QueueFinished += _ => done = true;
+        queues.Start(q.Id);
+        await Until(() => done);
+        Assert.Equal(2, most);
+    }
+
+    [Fact]
+    public void MoveRemoveAndDelete_KeepOrder_AndSurviveNewManager()
+    {
+        var (m, store, dir) = NewManager();
+        var queues = new QueueManager(m, store, null);
+        var q = queues.Create("Orden");
+        var a = m.Add(new DownloadRequest { Url = new Uri("http://127.0.0.1:9/a") }, false);
+        var b = m.Add(new DownloadRequest { Url = new Uri("http://127.0.0.1:9/b") }, false);
+        var c = m.Add(new DownloadRequest { Url = new Uri("http://127.0.0.1:9/c") }, false);
+        foreach (var t in new[] { a, b, c }) queues.Add(t, q.Id);
+        queues.Move(c, -1);
+        queues.Move(a, -1); // ya es la primera: no cambia
+        Assert.Equal([a.Id, c.Id, b.Id], queues.ItemsOf(q.Id).Select(t => t.Id));
+        queues.RemoveFromQueue(a);
+        Assert.Equal([c.Id, b.Id], queues.ItemsOf(q.Id).Select(t => t.Id));
+        store.Dispose();
+
+        var (m2, store2, _) = NewManager(dir: dir);
+        var again = new QueueManager(m2, store2, null);
+        Assert.Equal("Orden", again.Get(q.Id)!.Name);
+        Assert.True(again.Get(DownloadQueue.MainId)!.IsMain);
+        Assert.Equal([c.Id, b.Id], again.ItemsOf(q.Id).Select(t => t.Id));
+        again.DeleteAsync(q.Id).Wait();
+        again.DeleteAsync(DownloadQueue.MainId).Wait();
+        Assert.Null(again.Get(q.Id));
+        Assert.NotNull(again.Get(DownloadQueue.MainId));
+        Assert.Equal(3, m2.Tasks.Count);
+        Assert.All(m2.Tasks, t => Assert.Null(t.State.QueueId));
+    }
+
+    [Fact]
+    public async Task Schedule_StartsAndStopsOnceADay_OnlyWhenEnabled()
+    {
+        var data = Data(4 * 1024 * 1024);
+        using var srv = Slow(data, 50);
+        var (m, store, dir) = NewManager();
+        var now = new DateTime(2026, 12, 14, 8, 0, 0);
+        var queues = new QueueManager(m, store, () => now);
+        var q = queues.Create("Programada") with
+        {
+            Schedule = new QueueSchedule
+            {
+                StartEnabled = true, StartAt = new TimeOnly(9, 0), StopEnabled = true, StopAt = new TimeOnly(10, 0),
+                Days = [DayOfWeek.Monday],
+            },
+        };
+        queues.Save(q);
+        var t = m.Add(new DownloadRequest { Url = srv.Url("s.bin"), Directory = dir }, false);
+        queues.Add(t, q.Id);
+
+        now = new DateTime(2026, 12, 14, 9, 1, 0);
+        queues.Tick();
+        Assert.False(queues.IsRunning(q.Id)); // Free: nada
+
+        queues.SchedulesEnabled = true;
+        queues.Tick();
+        Assert.True(queues.IsRunning(q.Id));
+        Assert.Equal(DateOnly.FromDateTime(now), queues.Get(q.Id)!.LastScheduledStart);
+        await Until(() => t.IsRunning);
+
+        now = new DateTime(2026, 12, 14, 10, 0, 30);
+        queues.Tick();
+        Assert.False(queues.IsRunning(q.Id));
+        Assert.Equal(DownloadStatus.Paused, t.Status);
+
+        now = new DateTime(2026, 12, 14, 9, 5, 0); // mismo día otra vez: ya arrancó hoy
+        queues.Tick();
+        Assert.False(queues.IsRunning(q.Id));
+        now = new DateTime(2026, 12, 15, 9, 5, 0); // martes: no es su día
+        queues.Tick();
+        Assert.False(queues.IsRunning(q.Id));
+        await queues.StopAsync(q.Id);
+    }
+
+    [Fact]
+    public async Task Quota_PausesAtTheLimit_AndResumesWhenThePeriodLeavesRoom()
+    {
+        var data = Data(3 * 1024 * 1024);
+        using var srv = Slow(data, 10);
+        var (m, store, dir) = NewManager();
+        var now = new DateTime(2026, 12, 14, 12, 0, 0);
+        var queues = new QueueManager(m, store, () => now) { Quota = new DownloadQuota(true, 1, 1) };
+        var changes = new List<bool>();
+        queues.QuotaChanged += r => { lock (changes) changes.Add(r); };
+        var t = m.Add(new DownloadRequest { Url = srv.Url("q.bin"), Directory = dir }, autoStart: true);
+        while (t.State.DownloadedBytes < 1024 * 1024 + 1) await Task.Delay(20);
+        queues.Tick();
+        Assert.Equal([true], changes);
+        Assert.Equal(DownloadStatus.Paused, t.Status);
+        var other = m.Add(new DownloadRequest { Url = srv.Url("q2.bin"), Directory = dir }, autoStart: true);
+        await Task.Delay(200);
+        Assert.False(other.IsRunning);
+
+        now = now.AddHours(2);
+        queues.Tick();
+        Assert.Equal([true, false], changes);
+        await WaitEnd(t);
+        Assert.Equal(data, File.ReadAllBytes(t.State.FilePath!));
+    }
+}
