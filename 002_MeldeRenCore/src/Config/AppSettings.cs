@@ -4,7 +4,7 @@ using MeldeRen.Core.Localization;
 
 namespace MeldeRen.Core.Config;
 
-public enum UpdateFrequency { OnceADay, OnceAWeek, Never }
+public enum UpdateFrequency { OnceADay, OnceAWeek }
 
 public enum DuplicateAction { Ask, Redownload, Focus }
 
@@ -34,6 +34,7 @@ public sealed record AppSettings
     public bool StartWithWindows { get; init; }
     public bool CheckForUpdates { get; init; } = true;
     public UpdateFrequency UpdateFrequency { get; init; } = UpdateFrequency.OnceADay;
+    public DateTimeOffset? LastUpdateCheck { get; init; }
     public bool CloseToTray { get; init; } = true;
     public bool ConfirmExit { get; init; } = true;
     public bool RestoreSession { get; init; } = true;
