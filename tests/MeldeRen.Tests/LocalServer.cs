@@ -52,9 +52,11 @@ sealed class LocalServer : IDisposable
     }
 
     /// <summary>Sirve <paramref name="data"/>, con rangos y ETag si <paramref name="ranges"/>.</summary>
-    public async Task Serve(HttpListenerContext ctx, byte[] data, bool ranges = true, int chunk = 64 * 1024, int delayMs = 0)
+    public async Task Serve(HttpListenerContext ctx, byte[] data, bool ranges = true, int chunk = 64 * 1024, int delayMs = 0,
+        string? contentType = null)
     {
         var res = ctx.Response;
+        if (contentType is not null) res.ContentType = contentType;
         long from = 0, to = data.Length - 1;
         var range = ctx.Request.Headers["Range"];
         if (ranges)

@@ -136,7 +136,14 @@ public sealed class DownloadManager : IDisposable
         }
     }
 
-    internal void OnRunEnded(DownloadTask task) => Task.Run(Pump);
+    /// <summary>Una transferencia terminó (completa, en pausa o con error): hay un lugar libre.</summary>
+    internal event Action<DownloadTask>? RunEnded;
+
+    internal void OnRunEnded(DownloadTask task) => Task.Run(() =>
+    {
+        Pump();
+        RunEnded?.Invoke(task);
+    });
 
     internal void Persist(DownloadState state)
     {

@@ -11,8 +11,6 @@ public sealed partial class DownloadTask
     /// <summary>El servidor cambió el archivo (If-Range no valió): se empieza de nuevo.</summary>
     sealed class FileChangedException() : Exception("changed");
 
-    Task RunKindAsync(CancellationToken ct) => RunHttpAsync(ct);
-
     async Task RunHttpAsync(CancellationToken ct)
     {
         var options = _owner.Options;

@@ -37,6 +37,10 @@ public sealed class QueueManager
         }
         foreach (var t in downloads.Tasks) _seen[t.Id] = t.State.DownloadedBytes;
         downloads.TaskStatusChanged += OnTaskStatusChanged;
+        downloads.RunEnded += t =>
+        {
+            if (t.State.QueueId is { } id) Pump(id);
+        };
     }
 
     public event Action<DownloadQueue>? QueueFinished;
@@ -168,7 +172,6 @@ public sealed class QueueManager
             }
             _ = Task.Delay(RetryDelay).ContinueWith(_ => Pump(id));
         }
-        if (!task.IsRunning || task.Status is DownloadStatus.Completed or DownloadStatus.Error) Task.Run(() => Pump(id));
     }
 
     bool IsPending(DownloadTask t, DownloadQueue q, DateTime now) => !t.IsRunning && t.Status switch
