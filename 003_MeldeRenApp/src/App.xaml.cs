@@ -519,7 +519,7 @@ public partial class App : Application
                 }
                 var request = msg.ToRequest(Settings.DownloadFolder);
                 // El cuadro de diálogo y el arranque de la cola son trabajo de UI.
-                _ = Dispatcher.InvokeAsync(() => Flow.Add(request, size: msg.Size));
+                _ = Dispatcher.InvokeAsync(() => Flow.Add(request, null, msg.Size));
                 return Task.FromResult(IpcMessage.Success());
 
             case "downloadMany":
@@ -527,7 +527,7 @@ public partial class App : Application
                 // list.
                 var requests = (msg.Items ?? new List<IpcMessage>())
                     .Select(i => i.ToRequest(Settings.DownloadFolder)).ToList();
-                _ = Dispatcher.InvokeAsync(() => Flow.AddMany(requests));
+                _ = Dispatcher.InvokeAsync(() => Flow.AddMany(requests, null));
                 return Task.FromResult(IpcMessage.Success());
 
             case "browserJobs":
@@ -622,7 +622,7 @@ public partial class App : Application
         Shutdown();
     }
 
-    public void RequestQuit(Window owner)
+    public void RequestQuit(Window? owner = null)
     {
         if (Settings.ConfirmExit)
         {

@@ -215,6 +215,62 @@ public sealed class DownloadRow : INotifyPropertyChanged
         _ => p.Status.ToString(),
     };
 
+    /// <summary>Vuelve a leer la tarea; avisa solo de lo que cambió.</summary>
+    public void Refresh()
+    {
+        var state = Task.State;
+        var p = Task.GetProgress();
+        Change(ref _fileName, state.FilePath is { } path ? Path.GetFileName(path)
+            : state.Request.FileName ?? FileNames.FromUrl(state.Request.Url) ?? state.Request.Url.Host, nameof(FileName));
+        UpdateKind(state);
+        Change(ref _category, state.Request.Category ?? "", nameof(Category));
+        Change(ref _state, p.Status, nameof(State));
+        // El porcentaje va antes que el texto del estado, que lo lee.
+        Change(ref _percent, (p.Fraction ?? 0) * 100, nameof(Percent));
+        Change(ref _pctLabel, p.Fraction is { } f ? $"{f * 100:0}%" : "", nameof(PctLabel));
+        Change(ref _status, StatusText(p, state), nameof(Status));
+        Change(ref _statusLabel, _status, nameof(StatusLabel));
+        Change(ref _detail, DetailText(p, state), nameof(Detail));
+        Change(ref _statusLong, state.Note is { } note ? _status + " · " + note : _status, nameof(StatusLong));
+        Change(ref _tone, p.Status switch
+        {
+            DownloadStatus.Done => RowTone.Done,
+            DownloadStatus.Failed or DownloadStatus.Refused or DownloadStatus.Expired or DownloadStatus.Canceled => RowTone.Error,
+            DownloadStatus.Paused => RowTone.Paused,
+            DownloadStatus.Queued => RowTone.Waiting,
+            _ => RowTone.Active,
+        }, nameof(Tone));
+
+        Change(ref _sizeBytes, p.TotalBytes ?? p.DownloadedBytes, nameof(SizeBytes));
+        Change(ref _size, p.TotalBytes is { } total ? Format.Bytes(total)
+            : p.DownloadedBytes > 0 ? Format.Bytes(p.DownloadedBytes) : "—", nameof(Size));
+        Change(ref _sizeLong, p.TotalBytes is { } t && p.Status != DownloadStatus.Done
+            ? Tr.T("{0} de {1}", Format.Bytes(p.DownloadedBytes), Format.Bytes(t)) : _size, nameof(SizeLong));
+        bool downloading = p.Status == DownloadStatus.Downloading;
+        Change(ref _speedValue, downloading ? p.BytesPerSecond : 0, nameof(SpeedValue));
+        Change(ref _speed, downloading ? Format.Speed(p.BytesPerSecond) : "", nameof(Speed));
+        Change(ref _eta, downloading && p.Eta is { } eta ? Format.Clock(eta) : "", nameof(Eta));
+        Change(ref _segLabel, p.MediaSegmentsTotal > 0
+            ? Tr.T("{0} de {1} partes", p.MediaSegmentsDone, p.MediaSegmentsTotal)
+            : Tr.T("{0} segmentos", p.Segments.Count), nameof(SegLabel));
+
+        Change(ref _folder, Path.GetDirectoryName(state.FilePath) ?? state.Request.Directory ?? "", nameof(Folder));
+        Change(ref _url, state.Request.Url.ToString(), nameof(Url));
+        Change(ref _tags, string.Join(", ", state.Tags), nameof(TagsText));
+        Change(ref _fromBrowser, state.Request.FromBrowser, nameof(FromBrowser));
+        Change(ref _addedAt, state.CreatedAt, nameof(AddedAt));
+        Change(ref _isFinished, p.Status == DownloadStatus.Done, nameof(IsFinished));
+        Change(ref _showProgress, p.Status is DownloadStatus.Downloading or DownloadStatus.Connecting
+            or DownloadStatus.Merging or DownloadStatus.Paused or DownloadStatus.Queued, nameof(ShowProgress));
+
+        // Pausar mientras corre, reanudar si está detenida, abrir cuando terminó.
+        var (icon, tip) = Task.IsRunning || p.Status == DownloadStatus.Queued ? (Icons.Pause, Tr.T("Pausar"))
+            : p.Status == DownloadStatus.Done ? (Icons.FolderOpen, Tr.T("Abrir"))
+            : (Icons.PlayArrow, Tr.T("Reanudar"));
+        Change(ref _actionIcon, icon, nameof(ActionIcon));
+        Change(ref _actionTip, tip, nameof(ActionTip));
+    }
+
     private static string? QueueName(DownloadState state)
         => state.QueueId is { } id ? App.Current.Queues.Get(id)?.Name : null;
 

@@ -137,7 +137,7 @@ public partial class CompleteDialog : ZalnenixWindow
         // registró, no aparece aparte.
         var took = ds.CompletedAt is { } end ? end - ds.CreatedAt : (TimeSpan?)null;
         DetailText.Text = (ds.TotalBytes is { } bytes ? Format.Bytes(bytes) : "") +
-                          (took is > TimeSpan.Zero ? Tr.T(" · descargado en {0}", Format.Duration(took.Value)) : "");
+                          (took > TimeSpan.Zero ? Tr.T(" · descargado en {0}", Format.Duration(took.Value)) : "");
         PathBox.Text = _path;
         // A note replaces the whole size and duration line.
         if (ds.Note is { } note) DetailText.Text = note;

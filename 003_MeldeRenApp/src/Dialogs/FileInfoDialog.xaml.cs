@@ -8,7 +8,7 @@ using MeldeRen.Core.Media;
 using MeldeRen.Core.Queue;
 using MeldeRen.Core.Localization;
 using MeldeRen.App.Services;
-using Format = MeldeRen.App.Services.Format;
+using Format = MeldeRen.App.Format;
 
 namespace MeldeRen.App.Dialogs;
 

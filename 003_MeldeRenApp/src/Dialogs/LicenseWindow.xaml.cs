@@ -241,7 +241,7 @@ public partial class LicenseWindow : ZalnenixWindow
         if (!Modal.Confirm(this,
                 Tr.T("¿Quitar la licencia de este equipo?"),
                 Tr.T("MeldeRen Pro volverá a la versión gratuita. Podrás activarla de nuevo con tu código."),
-                Tr.T("Quitar licencia"), destructive: true))
+                Tr.T("Quitar licencia"), danger: true))
         {
             return;
         }

@@ -2,7 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using MeldeRen.App.Controls;
-using MeldeRen.App.Theming;
 using MeldeRen.Core.Download;
 using MeldeRen.Core.Queue;
 using MeldeRen.Core.Localization;
