@@ -15,6 +15,9 @@ public enum Density { Comfortable, Compact }
 /// <summary>El botón que la extensión pone sobre los videos. Dos nombres por valor: los de cada versión.</summary>
 public enum VideoButton { Off, Mini, Full, Small = Mini, Large = Full }
 
+/// <summary>Posición y tamaño de una ventana, y si estaba maximizada.</summary>
+public sealed record WindowPlacement(double Left, double Top, double Width, double Height, bool Maximized);
+
 /// <summary>
 /// Configuración de la app, guardada como JSON junto a la licencia.
 /// </summary>
@@ -44,6 +47,8 @@ public sealed record AppSettings
     public bool ShowCompleteDialog { get; init; } = true;
     public bool NotifyInBackground { get; init; } = true;
     public int AcceptedTermsVersion { get; init; }
+    /// <summary>Dónde quedó la ventana principal; null hasta la primera vez que se cierra.</summary>
+    public WindowPlacement? MainWindowPlacement { get; init; }
     public bool ProSchedulesNoticeShown { get; init; }
 
     // Descargas
