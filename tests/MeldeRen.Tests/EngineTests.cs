@@ -174,4 +174,29 @@ public class EngineTests
         Assert.Equal(DownloadStatus.Completed, task.Status);
         Assert.True(rate < 256 * 1024 * 1.3, $"{rate:0} B/s");
     }
+
+    [Fact]
+    public void Store_DamagedFileSurfacesAsNotADatabase_AndUnreadableRowsAreCounted()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var bad = Path.Combine(dir, "bad.db");
+        File.WriteAllText(bad, new string('x', 4096));
+        var ex = Assert.Throws<Microsoft.Data.Sqlite.SqliteException>(() => new SqliteDownloadStore(bad));
+        Assert.Equal(26, ex.SqliteErrorCode);
+
+        var path = Path.Combine(dir, "ok.db");
+        var store = new SqliteDownloadStore(path);
+        var state = new DownloadState { Id = Guid.NewGuid(), Request = new DownloadRequest { Url = new Uri("https://a/b.zip") }, Status = DownloadStatus.Paused };
+        store.Save(state);
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + path))
+        {
+            db.Open();
+            using var cmd = db.CreateCommand();
+            cmd.CommandText = "INSERT INTO downloads (id, state) VALUES ('x', '{roto');";
+            cmd.ExecuteNonQuery();
+        }
+        var loaded = store.LoadAll();
+        Assert.Equal(state.Id, Assert.Single(loaded).Id);
+        Assert.Equal(1, store.UnreadableRows);
+    }
 }

@@ -165,4 +165,37 @@ public class QueueTests
         await WaitEnd(t);
         Assert.Equal(data, File.ReadAllBytes(t.State.FilePath!));
     }
+
+    [Fact]
+    public async Task FailedDownload_IsTriedAgainAfterTheDelay_UpToTheQueueRetries()
+    {
+        var data = Data(50_000);
+        var seen = new HashSet<string>();
+        using var srv = new LocalServer((me, ctx) =>
+        {
+            // El primer pedido de cada archivo falla; los demás salen bien.
+            lock (seen)
+                if (seen.Add(ctx.Request.Url!.AbsolutePath)) { ctx.Response.StatusCode = 404; return Task.CompletedTask; }
+            return me.Serve(ctx, data);
+        });
+        var (m, store, dir) = NewManager(Small with { MaxRetriesPerSegment = 0 });
+        var queues = new QueueManager(m, store, null) { RetryDelay = TimeSpan.FromMilliseconds(100) };
+        var retried = queues.Create("Reintenta") with { Retries = 1 };
+        var once = queues.Create("Sin reintentos") with { Retries = 0 };
+        queues.Save(retried);
+        queues.Save(once);
+        var finished = new List<Guid>();
+        queues.QueueFinished += q => { lock (finished) finished.Add(q.Id); };
+        var a = m.Add(new DownloadRequest { Url = srv.Url("a.bin"), Directory = dir }, false);
+        queues.Add(a, retried.Id);
+        queues.Start(retried.Id);
+        await Until(() => finished.Contains(retried.Id));
+        Assert.Equal(DownloadStatus.Completed, a.Status);
+
+        var b = m.Add(new DownloadRequest { Url = srv.Url("b.bin"), Directory = dir }, false);
+        queues.Add(b, once.Id);
+        queues.Start(once.Id);
+        await Until(() => finished.Contains(once.Id));
+        Assert.Equal(DownloadStatus.Error, b.Status);
+    }
 }

@@ -139,11 +139,11 @@ public sealed class DownloadManager : IDisposable
     /// <summary>Una transferencia terminó (completa, en pausa o con error): hay un lugar libre.</summary>
     internal event Action<DownloadTask>? RunEnded;
 
-    internal void OnRunEnded(DownloadTask task) => Task.Run(() =>
+    internal void OnRunEnded(DownloadTask task)
     {
         Pump();
         RunEnded?.Invoke(task);
-    });
+    }
 
     internal void Persist(DownloadState state)
     {

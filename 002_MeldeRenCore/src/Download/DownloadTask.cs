@@ -97,6 +97,8 @@ public sealed partial class DownloadTask
             _cts = new CancellationTokenSource();
             var ct = _cts.Token;
             _run = Task.Run(() => RunAsync(ct));
+            // Después de que la tarea terminó del todo, para que ya no cuente como en marcha.
+            _run.ContinueWith(_ => _owner.OnRunEnded(this), TaskScheduler.Default);
             return _run;
         }
     }
@@ -198,7 +200,6 @@ public sealed partial class DownloadTask
         finally
         {
             _active = 0;
-            _owner.OnRunEnded(this);
         }
     }
 

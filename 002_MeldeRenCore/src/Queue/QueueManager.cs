@@ -170,7 +170,6 @@ public sealed class QueueManager
                 _attempts[task.Id] = _attempts.GetValueOrDefault(task.Id) + 1;
                 _retryAt[task.Id] = _clock() + RetryDelay;
             }
-            _ = Task.Delay(RetryDelay).ContinueWith(_ => Pump(id));
         }
     }
 
@@ -198,9 +197,16 @@ public sealed class QueueManager
             if (MaxActiveCap > 0) limit = Math.Min(limit, MaxActiveCap);
             var pending = items.Where(t => IsPending(t, q, now)).ToList();
             toStart.AddRange(pending.Take(Math.Max(0, limit - active)));
-            bool waitingRetry = items.Any(t => !t.IsRunning && t.Status == DownloadStatus.Error
-                                               && _attempts.GetValueOrDefault(t.Id) <= q.Retries);
-            if (active == 0 && pending.Count == 0 && !waitingRetry)
+            var waitingRetry = items.Where(t => !t.IsRunning && t.Status == DownloadStatus.Error
+                                                && _attempts.GetValueOrDefault(t.Id) <= q.Retries && !toStart.Contains(t))
+                                    .Select(t => _retryAt.GetValueOrDefault(t.Id, now)).ToList();
+            if (waitingRetry.Count > 0)
+            {
+                // Se vuelve a mirar cuando toque el próximo reintento.
+                var wait = waitingRetry.Min() - now;
+                _ = Task.Delay(wait > TimeSpan.FromMilliseconds(20) ? wait : TimeSpan.FromMilliseconds(20)).ContinueWith(_ => Pump(id));
+            }
+            else if (active == 0 && pending.Count == 0)
             {
                 _running.Remove(id);
                 finished = q;
