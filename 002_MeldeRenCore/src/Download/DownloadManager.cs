@@ -174,14 +174,8 @@ public sealed class DownloadManager : IDisposable
             if (!Taken(wanted)) return (wanted, null);
             if (File.Exists(wanted) && Options.SkipExisting)
                 return (null, Tr.T("«{0}» ya estaba en la carpeta: no se volvió a descargar.", name));
-            var stem = Path.GetFileNameWithoutExtension(name);
-            var ext = Path.GetExtension(name);
-            for (int i = 2; ; i++)
-            {
-                var free = Path.Combine(folder, $"{stem} ({i}){ext}");
-                if (!Taken(free))
-                    return (free, Tr.T("Ya había un archivo «{0}»: se guardó como «{1}».", name, Path.GetFileName(free)));
-            }
+            var free = FileNames.FreePath(wanted, Taken);
+            return (free, Tr.T("Ya había un archivo «{0}»: se guardó como «{1}».", name, Path.GetFileName(free)));
         }
     }
 

@@ -35,6 +35,7 @@ public sealed partial class DownloadTask
             }
         }
 
+        _ = SampleSpeedAsync(ct);
         for (int attempt = 0; ; attempt++)
         {
             if (!resume)
@@ -152,7 +153,7 @@ public sealed partial class DownloadTask
             }
         }
 
-        long lastBytes = Interlocked.Read(ref _downloaded), lastSave = 0, lastSample = 0;
+        long lastSave = 0;
         while (true)
         {
             workers.RemoveAll(w => w.IsCompleted && !w.IsFaulted && !w.IsCanceled);
@@ -176,13 +177,6 @@ public sealed partial class DownloadTask
             while (workers.Count(w => !w.IsCompleted) < Math.Min(_connectionLimit, pending.Count))
                 workers.Add(Task.Run(Worker));
 
-            if (now - lastSample >= 500)
-            {
-                long bytes = Interlocked.Read(ref _downloaded);
-                double rate = (bytes - lastBytes) * 1000.0 / Math.Max(1, now - lastSample);
-                _speed = _speed == 0 ? rate : _speed * 0.7 + rate * 0.3;
-                (lastBytes, lastSample) = (bytes, now);
-            }
             if (now - lastSave >= options.SaveInterval.TotalMilliseconds)
             {
                 Update(st => st);

@@ -192,11 +192,11 @@ public sealed partial class DownloadTask
     async Task SampleSpeedAsync(CancellationToken ct)
     {
         long last = Interlocked.Read(ref _downloaded);
-        while (IsRunning && !ct.IsCancellationRequested && Status is DownloadStatus.Downloading or DownloadStatus.Connecting)
+        while (!ct.IsCancellationRequested && Status is DownloadStatus.Downloading or DownloadStatus.Connecting)
         {
             await Task.Delay(500, CancellationToken.None);
             long now = Interlocked.Read(ref _downloaded);
-            double rate = (now - last) * 2.0;
+            double rate = Math.Max(0, now - last) * 2.0;
             _speed = _speed == 0 ? rate : _speed * 0.7 + rate * 0.3;
             last = now;
         }
@@ -266,6 +266,7 @@ public sealed partial class DownloadTask
         {
             using var proc = Process.Start(psi)!;
             _active = 1;
+            _ = SampleSpeedAsync(ct);
             var stderr = Task.Run(async () =>
             {
                 while (await proc.StandardError.ReadLineAsync(CancellationToken.None) is { } line)
@@ -279,7 +280,6 @@ public sealed partial class DownloadTask
                     {
                         Interlocked.Exchange(ref _downloaded, p.Downloaded);
                         if (p.Total is { } total) lock (_lock) _state = _state with { TotalBytes = total };
-                        if (p.Total is { } t2 && p.Downloaded >= t2 && Status == DownloadStatus.Downloading) _speed = 0;
                     }
                     else if (line.StartsWith("[Merger]") || line.StartsWith("[ExtractAudio]") || line.StartsWith("[VideoConvertor]"))
                         SetStatus(DownloadStatus.Merging);
