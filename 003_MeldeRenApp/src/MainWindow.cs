@@ -301,6 +301,7 @@ public sealed class MainWindow : ZalnenixWindow
             SavePlacement();
             Hide();
         }
-        else _app.RequestQuit(this);
+        // Fuera del cierre en curso: la pregunta y el cierre de la app no pueden ir dentro de él.
+        else Dispatcher.BeginInvoke(() => _app.RequestQuit(this));
     }
 }
