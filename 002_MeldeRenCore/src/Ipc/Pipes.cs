@@ -73,8 +73,9 @@ public sealed class PipeServer(string pipe, Func<IpcMessage, CancellationToken, 
                     var msg = IpcMessage.FromJson(json) ?? throw new InvalidDataException("Mensaje vacío.");
                     reply = await handler(msg, ct);
                 }
-                catch (Exception ex) when (ex is JsonException or InvalidDataException)
+                catch (Exception ex) when (ex is not (OperationCanceledException or IOException))
                 {
+                    // Un mensaje que no se entiende, o que el handler no pudo atender, igual tiene respuesta.
                     reply = IpcMessage.Failure(ex.Message);
                 }
                 await NativeMessaging.WriteAsync(server, reply.ToJson(), ct);
