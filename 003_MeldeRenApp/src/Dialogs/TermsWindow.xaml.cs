@@ -49,9 +49,11 @@ public partial class TermsWindow : Controls.ZalnenixWindow
     private static string Load()
     {
         var uri = new Uri($"pack://application:,,,/Terms/terms.{Tr.Language}.txt");
-        // With no text for the current language, the Spanish file is used; the null-forgiving
-        // operator assumes it is always embedded.
-        using var stream = (Application.GetResourceStream(uri)
+        // With no text for the current language (GetResourceStream throws IOException for a missing
+        // resource), the Spanish file is used; the null-forgiving operator assumes it is always embedded.
+        System.Windows.Resources.StreamResourceInfo? info;
+        try { info = Application.GetResourceStream(uri); } catch (IOException) { info = null; }
+        using var stream = (info
             ?? Application.GetResourceStream(new Uri("pack://application:,,,/Terms/terms.es.txt"))!).Stream;
         using var reader = new StreamReader(stream);
         return reader.ReadToEnd();
