@@ -7,7 +7,7 @@ using MeldeRen.Core.Localization;
 namespace MeldeRen.App.Services;
 
 /// <summary>
-/// El idioma de la interfaz: una tabla por idioma en Languages\{código}.json junto al programa.
+/// El idioma de la interfaz: una tabla por idioma, {código}.json junto al programa.
 /// Sin tabla (no se entrega ninguna) queda el español de las claves.
 /// </summary>
 public static class Localizer
@@ -26,7 +26,7 @@ public static class Localizer
 
     private static IReadOnlyDictionary<string, string> Load(string code)
     {
-        var path = Path.Combine(AppContext.BaseDirectory, "Languages", code + ".json");
+        var path = Path.Combine(AppContext.BaseDirectory, code + ".json");
         try
         {
             return File.Exists(path)
