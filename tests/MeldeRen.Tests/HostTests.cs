@@ -58,6 +58,15 @@ public class HostTests
         await using var server = new PipeServer(name, (m, _) => Task.FromResult(IpcMessage.Success()));
         server.Start();
         Assert.True((await PipeClient.SendAsync(name, new IpcMessage { Type = "show" }, TimeSpan.FromSeconds(5))).Ok);
+        // Mil avisos, de a cuatro a la vez: ninguno se pierde entre una conexión y la siguiente.
+        var pings = await Task.WhenAll(Enumerable.Range(0, 4).Select(_ => Task.Run(async () =>
+        {
+            int ok = 0;
+            for (int i = 0; i < 250; i++)
+                if ((await PipeClient.SendAsync(name, new IpcMessage { Type = "ping" }, TimeSpan.FromSeconds(5))).Ok) ok++;
+            return ok;
+        })));
+        Assert.Equal(1000, pings.Sum());
 
         using var raw = new System.IO.Pipes.NamedPipeClientStream(".", name, System.IO.Pipes.PipeDirection.InOut);
         await raw.ConnectAsync(5000);

@@ -38,13 +38,15 @@ public sealed class PipeServer(string pipe, Func<IpcMessage, CancellationToken, 
 
     public void Start() => _loop = Task.Run(() => AcceptLoopAsync(_cts.Token));
 
+    NamedPipeServerStream Listen() => new(pipe, PipeDirection.InOut,
+        NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
+        PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
+
     async Task AcceptLoopAsync(CancellationToken ct)
     {
+        var server = Listen();
         while (!ct.IsCancellationRequested)
         {
-            var server = new NamedPipeServerStream(pipe, PipeDirection.InOut,
-                NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte,
-                PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
             try
             {
                 await server.WaitForConnectionAsync(ct);
@@ -53,10 +55,15 @@ public sealed class PipeServer(string pipe, Func<IpcMessage, CancellationToken, 
             {
                 await server.DisposeAsync();
                 if (ct.IsCancellationRequested) return;
+                server = Listen();
                 continue;
             }
-            _ = ServeAsync(server, ct);
+            // La próxima instancia ya escucha antes de atender esta: nunca queda el canal sin nadie.
+            var accepted = server;
+            server = Listen();
+            _ = ServeAsync(accepted, ct);
         }
+        await server.DisposeAsync();
     }
 
     async Task ServeAsync(NamedPipeServerStream server, CancellationToken ct)
