@@ -123,6 +123,32 @@ public class EngineTests
     }
 
     [Fact]
+    public async Task UnansweredRequest_TimesOut_SegmentIsRetried_FirstRequestFails()
+    {
+        var data = Data(600 * 1024);
+        int held = 0;
+        using var srv = new LocalServer(async (me, ctx) =>
+        {
+            // Sin respuesta: todo pedido de «mudo» y el primer tramo de «lento.bin».
+            var range = ctx.Request.Headers["Range"];
+            if (ctx.Request.Url!.AbsolutePath == "/mudo"
+                || (range is not null && range != "bytes=0-0" && Interlocked.Exchange(ref held, 1) == 0))
+            {
+                await Task.Delay(TimeSpan.FromSeconds(40));
+                return;
+            }
+            await me.Serve(ctx, data);
+        });
+        var (m, _, dir) = NewManager(Small with { StallTimeout = TimeSpan.FromSeconds(1) });
+        var seg = await WaitEnd(m.Add(new DownloadRequest { Url = srv.Url("lento.bin"), Directory = dir }, true), 20);
+        Assert.Equal(DownloadStatus.Completed, seg.Status);
+        Assert.Equal(data, File.ReadAllBytes(seg.State.FilePath!));
+
+        var first = await WaitEnd(m.Add(new DownloadRequest { Url = srv.Url("mudo"), Directory = dir }, true), 20);
+        Assert.Equal(("timeout", "El servidor no responde (se agotó el tiempo de espera)."), (first.State.ErrorCode, first.State.Error));
+    }
+
+    [Fact]
     public async Task TooManyRequests_HalvesConnections_AndStillFinishes()
     {
         var data = Data(2 * 1024 * 1024);

@@ -65,7 +65,7 @@ public sealed partial class DownloadTask
             {
                 // Lo guardado ya no sirve: se baja todo de nuevo, una vez.
                 resume = false;
-                probe = await _owner.Client.ProbeAsync(request, probe.Url, ct);
+                probe = await AnsweredAsync(t => _owner.Client.ProbeAsync(request, probe.Url, t), options, ct);
             }
         }
 
@@ -78,11 +78,25 @@ public sealed partial class DownloadTask
         if (options.PreferHttps && request.Url.Scheme == Uri.UriSchemeHttp)
         {
             var https = new UriBuilder(request.Url) { Scheme = Uri.UriSchemeHttps, Port = request.Url.IsDefaultPort ? -1 : request.Url.Port }.Uri;
-            try { return await _owner.Client.ProbeAsync(request, https, ct); }
+            try { return await AnsweredAsync(t => _owner.Client.ProbeAsync(request, https, t), options, ct); }
             catch (Exception ex) when (ex is HttpRequestException or IOException or System.Security.Authentication.AuthenticationException
+                                         or TimeoutException
                                          || (ex is OperationCanceledException && !ct.IsCancellationRequested)) { }
         }
-        return await _owner.Client.ProbeAsync(request, request.Url, ct);
+        return await AnsweredAsync(t => _owner.Client.ProbeAsync(request, request.Url, t), options, ct);
+    }
+
+    /// <summary>Un pedido sin respuesta en <see cref="DownloadOptions.StallTimeout"/> se da por perdido,
+    /// como el cuerpo que deja de llegar.</summary>
+    static async Task<T> AnsweredAsync<T>(Func<CancellationToken, Task<T>> send, DownloadOptions options, CancellationToken ct)
+    {
+        using var stall = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        stall.CancelAfter(options.StallTimeout);
+        try { return await send(stall.Token); }
+        catch (OperationCanceledException) when (!ct.IsCancellationRequested)
+        {
+            throw new TimeoutException(Tr.T("El servidor no responde (se agotó el tiempo de espera)."));
+        }
     }
 
     static LiveSegment[] Plan(ProbeResult probe, DownloadOptions options)
@@ -200,7 +214,8 @@ public sealed partial class DownloadTask
         long? to = seg.Length >= 0 ? seg.Start + seg.Length - 1 : null;
         string? ifRange = ranged && (resumed || seg.Done > 0)
             ? probe.ETag ?? probe.LastModified?.ToString("R") : null;
-        using var resp = await _owner.Client.SendAsync(request, probe.Url, ranged ? from : null, ranged ? to : null, ifRange, ct);
+        using var resp = await AnsweredAsync(t => _owner.Client.SendAsync(request, probe.Url, ranged ? from : null, ranged ? to : null, ifRange, t),
+            options, ct);
         if (ranged && resp.StatusCode != HttpStatusCode.PartialContent) throw new FileChangedException();
 
         await using var body = await resp.Content.ReadAsStreamAsync(ct);
