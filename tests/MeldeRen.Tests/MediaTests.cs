@@ -70,6 +70,18 @@ public class MediaTests
         Assert.Equal((5, 5), (task.State.MediaSegmentsTotal, task.State.MediaSegmentsDone));
         Assert.NotNull(task.State.Note);
         Assert.False(Directory.Exists(Path.Combine(dir, "clip.mp4.parts")));
+
+        // La misma lista otra vez: el nombre libre se busca con la extensión final y no pisa la primera.
+        var json = $$"""{"type":"download","url":"{{srv.Url("m.m3u8")}}","kind":"hls","format":"720","fileName":"clip.m3u8"}""";
+        var again = await WaitEnd(AddLikeTheApp(m, json, dir));
+        Assert.Equal(Path.Combine(dir, "clip (2).ts"), again.State.FilePath);
+        Assert.Equal(p[0].Concat(p[1]).Concat(p[2]).Concat(p[3]).ToArray(), File.ReadAllBytes(task.State.FilePath!));
+
+        // Partes que no son video: ffmpeg no puede unirlas, y eso se dice con su texto, no como un corte de red.
+        Ffmpeg.Override = FfmpegPath;
+        var merge = await WaitEnd(AddLikeTheApp(m, json, dir));
+        Assert.Equal((DownloadStatus.Error, "ffmpeg"), (merge.Status, merge.State.ErrorCode));
+        Assert.StartsWith("ffmpeg no pudo unir el video", merge.State.Error);
     }
 
     [Fact]

@@ -60,7 +60,10 @@ public sealed partial class DownloadTask
         if (audioUri is not null)
             tracks.Add(HlsPlaylist.Parse(System.Text.Encoding.UTF8.GetString(await FetchAsync(request, audioUri, null, ct)), audioUri).Segments);
 
-        var target = TargetFor(request, (FileNames.FromUrl(request.Url) is { } n ? Path.GetFileNameWithoutExtension(n) : "video") + ".mp4");
+        // El nombre libre se busca con la extensión que va a quedar, no con la de la lista (.m3u8).
+        var ext = Ffmpeg.Find() is null ? ".ts" : ".mp4";
+        var target = TargetFor(request with { FileName = request.FileName is { } f ? Path.ChangeExtension(f, ext) : null },
+            (FileNames.FromUrl(request.Url) is { } n ? Path.GetFileNameWithoutExtension(n) : "video") + ext);
         var parts = target + ".parts";
         Directory.CreateDirectory(parts);
         var all = tracks.SelectMany((segs, t) => segs.Select((s, i) => (Track: t, Index: i, Segment: s))).ToList();

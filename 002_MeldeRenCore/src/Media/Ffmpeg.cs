@@ -103,6 +103,6 @@ public static class Ffmpeg
             try { proc.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
             throw;
         }
-        if (proc.ExitCode != 0) throw new IOException(Localization.Tr.T("ffmpeg no pudo unir el video: {0}", errors.ToString().Trim()));
+        if (proc.ExitCode != 0) throw new Download.DownloadException(Localization.Tr.T("ffmpeg no pudo unir el video: {0}", errors.ToString().Trim()), "ffmpeg");
     }
 }

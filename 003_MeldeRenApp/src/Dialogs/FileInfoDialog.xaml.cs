@@ -68,6 +68,8 @@ public partial class FileInfoDialog : ZalnenixWindow
             // "clip" with audio becomes "clip.mp3".
             name = _autoName ?? (Path.HasExtension(name) ? name : name + wantedExt);
         }
+        // Una lista HLS queda como video: el nombre y la regla van con la extensión final, no .m3u8.
+        else if (request.Kind == DownloadKind.Hls) name = Path.ChangeExtension(name, ".mp4");
         SetName(FileNames.Sanitize(name));
 
         // Si ya se sabía el tamaño, se muestra de entrada.

@@ -82,8 +82,8 @@ public sealed class DownloadFlow
 
         // El formato decide: si se pide video o audio, la extensión no será otra.
         if (request.Kind is DownloadKind.YouTubeVideo or DownloadKind.Hls
-            && !Path.HasExtension(name ?? ""))
-            name = (name ?? "video") + (request.Format == "audio" ? ".mp3" : ".mp4");
+            && (!Path.HasExtension(name ?? "") || request.Kind == DownloadKind.Hls))
+            name = (Path.GetFileNameWithoutExtension(name) ?? "video") + (request.Format == "audio" ? ".mp3" : ".mp4");
 
         var match = FolderRules.Route(app.Settings, FolderUi.Facts(request, name, size), app.IsPro);
         // A fixed folder always overrides the rule's folder, but the rule's category is still
@@ -394,7 +394,7 @@ public sealed class DownloadFlow
         var n = _retries.GetValueOrDefault(task.Id);
         // With AutoRetries at 0, a download is never retried.
         if (n >= settings.AutoRetries) return false;
-        if (task.State.ErrorCode is "needs-ffmpeg" or "needs-ytdlp") return false; // eso no se resuelve solo
+        if (task.State.ErrorCode is "needs-ffmpeg" or "needs-ytdlp" or "ffmpeg") return false; // eso no se resuelve solo
 
         _retries[task.Id] = n + 1;
         _retryPending.Add(task.Id);
