@@ -142,6 +142,8 @@ public class MediaTests
         var refused = await WaitEnd(AddLikeTheApp(m, json, dir));
         Assert.Equal(DownloadStatus.Refused, refused.Status);
         Assert.Contains("Pro", refused.State.Error);
+        Assert.Null(refused.State.FilePath);        // ni archivo ni nombre tomado
+        Assert.Empty(Directory.GetFiles(dir));
 
         m.Bridge.Enabled = true;
         m.Bridge.JobTimeout = TimeSpan.FromMilliseconds(300);

@@ -52,11 +52,17 @@ public sealed class BrowserBridge
     public bool Fail(string jobId, string error) =>
         _jobs.TryRemove(jobId, out var job) && job.Result.TrySetException(new DownloadException(error, "browser"));
 
-    /// <summary>Pide al navegador la dirección (o un tramo) y espera los bytes.</summary>
-    internal async Task<byte[]> FetchAsync(DownloadRequest request, Uri url, long? offset, long? length, CancellationToken ct)
+    /// <summary>Sin Pro se rechaza, antes de crear ningún archivo.</summary>
+    internal void EnsureEnabled()
     {
         if (!Enabled)
             throw new DownloadException(Tr.T("Esta descarga la hace el navegador, y eso es de MeldeRen Pro."), "refused");
+    }
+
+    /// <summary>Pide al navegador la dirección (o un tramo) y espera los bytes.</summary>
+    internal async Task<byte[]> FetchAsync(DownloadRequest request, Uri url, long? offset, long? length, CancellationToken ct)
+    {
+        EnsureEnabled();
         var job = new Job(new BrowserJob
         {
             Id = $"{DateTime.UtcNow.Ticks:D20}-{Guid.NewGuid():N}",

@@ -210,6 +210,7 @@ public sealed partial class DownloadTask
     async Task RunBrowserFileAsync(CancellationToken ct)
     {
         var request = _state.Request;
+        _owner.Bridge.EnsureEnabled();
         var target = TargetFor(request, FileNames.FromUrl(request.Url));
         var part = target + ".part";
         long offset = File.Exists(part) ? new FileInfo(part).Length : 0;
