@@ -115,7 +115,7 @@ public class MediaTests
     public async Task SiteVideo_ThroughYtDlp_LandsAtThePrintedPath_OrNeedsYtDlp()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;
-        Run(FfmpegPath, "-f lavfi -i testsrc=size=128x96:rate=10 -t 1 -c:v libx264 -movflags +faststart clip.mp4", dir);
+        Run(FfmpegPath, "-f lavfi -i testsrc=size=128x96:rate=10 -f lavfi -i sine=f=440:d=1 -t 1 -c:v libx264 -c:a aac -movflags +faststart clip.mp4", dir);
         using var srv = Files(dir);
         var (m, _, _) = NewManager();
         var outDir = Directory.CreateTempSubdirectory().FullName;
@@ -132,6 +132,14 @@ public class MediaTests
         Assert.Equal(Path.Combine(outDir, "mi video.mp4"), task.State.FilePath);
         Assert.Equal(File.ReadAllBytes(Path.Combine(dir, "clip.mp4")), File.ReadAllBytes(task.State.FilePath!));
         Assert.Empty(Directory.GetFiles(Path.GetTempPath(), "melderen-cookies-*.txt"));
+
+        // Solo audio: mientras yt-dlp lo pasa a mp3 la descarga se ve «uniendo».
+        var seen = new List<DownloadStatus>();
+        m.TaskStatusChanged += t => { lock (seen) seen.Add(t.Status); };
+        var audio = await WaitEnd(AddLikeTheApp(m, json.Replace("mi video.mp4", "canción").Replace("\"kind\"", "\"format\":\"audio\",\"kind\""), outDir), 120);
+        Assert.True(audio.Status == DownloadStatus.Completed, audio.State.Error);
+        Assert.Equal(Path.Combine(outDir, "canción.mp3"), audio.State.FilePath);
+        Assert.Contains(DownloadStatus.Merging, seen);
     }
 
     [Fact]

@@ -271,10 +271,26 @@ public sealed partial class DownloadTask
             using var proc = Process.Start(psi)!;
             _active = 1;
             _ = SampleSpeedAsync(ct);
+            // El posproceso (unir, pasar a audio) se avisa en stderr, cada aviso terminado en \r: ver YtDlp.Arguments.
+            void OnError(string line)
+            {
+                if (line.StartsWith("[Merger]") || line.StartsWith("[ExtractAudio]") || line.StartsWith("[VideoConvertor]"))
+                    SetStatus(DownloadStatus.Merging);
+                else if (line.Length > 0 && !line.StartsWith('[')) lock (errors) errors.Add(line);
+            }
             var stderr = Task.Run(async () =>
             {
-                while (await proc.StandardError.ReadLineAsync(CancellationToken.None) is { } line)
-                    lock (errors) errors.Add(line);
+                var buffer = new char[4096];
+                var line = new System.Text.StringBuilder();
+                int n;
+                while ((n = await proc.StandardError.ReadAsync(buffer, CancellationToken.None)) > 0)
+                    for (int i = 0; i < n; i++)
+                    {
+                        if (buffer[i] is not ('\r' or '\n')) { line.Append(buffer[i]); continue; }
+                        OnError(line.ToString());
+                        line.Clear();
+                    }
+                OnError(line.ToString());
             }, CancellationToken.None);
             try
             {
@@ -285,8 +301,6 @@ public sealed partial class DownloadTask
                         Interlocked.Exchange(ref _downloaded, p.Downloaded);
                         if (p.Total is { } total) lock (_lock) _state = _state with { TotalBytes = total };
                     }
-                    else if (line.StartsWith("[Merger]") || line.StartsWith("[ExtractAudio]") || line.StartsWith("[VideoConvertor]"))
-                        SetStatus(DownloadStatus.Merging);
                     else if (!line.StartsWith('[') && Path.IsPathRooted(line.Trim()))
                         finalPath = line.Trim();
                 }

@@ -144,6 +144,8 @@ public static class YtDlp
             "%(progress.total_bytes)s|" +
             "%(progress.total_bytes_estimate)s|" +
             "%(info.format_id)s",
+            // --print deja a yt-dlp callado: el posproceso solo se ve con esta plantilla, que va a stderr sin salto de línea (lo cierra la \r).
+            "--progress-template", "postprocess:[%(progress.postprocessor)s] %(progress.status)s\r",
         };
 
         // Without ffmpeg there is no conversion to mp3 and no sorting or merging to mp4; "audio"
