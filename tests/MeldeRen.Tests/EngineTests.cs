@@ -184,7 +184,8 @@ public class EngineTests
         var skipped = await WaitEnd(m.Add(new DownloadRequest { Url = srv.Url("a.bin?x"), Directory = dir, FileName = "a.bin" }, true));
         Assert.Equal(DownloadStatus.Completed, skipped.Status);
         Assert.NotNull(skipped.State.Note);
-        Assert.Null(skipped.State.FilePath);
+        Assert.Equal(Path.Combine(dir, "a.bin"), skipped.State.FilePath);
+        Assert.Equal((4L, 4L), (skipped.State.DownloadedBytes, skipped.State.TotalBytes)); // «mío» en UTF-8
     }
 
     [Fact]

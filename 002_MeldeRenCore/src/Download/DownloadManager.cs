@@ -158,9 +158,10 @@ public sealed class DownloadManager : IDisposable
 
     /// <summary>
     /// El destino de una descarga nueva: la carpeta pedida y el nombre pedido, el del servidor o el
-    /// de la dirección. Si ya está ocupado, otro libre y una nota; con SkipExisting, null (no se baja).
+    /// de la dirección. Si ya está ocupado, otro libre y una nota; con SkipExisting, el archivo que
+    /// ya estaba y Skip (no se baja).
     /// </summary>
-    internal (string? Path, string? Note) ChooseTarget(DownloadTask task, DownloadRequest request, ProbeResult probe)
+    internal (string Path, string? Note, bool Skip) ChooseTarget(DownloadTask task, DownloadRequest request, ProbeResult probe)
     {
         var folder = request.Directory ?? Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
@@ -171,11 +172,11 @@ public sealed class DownloadManager : IDisposable
         {
             bool Taken(string p) => File.Exists(p) || File.Exists(p + ".part") || _tasks.Any(t => t != task
                 && string.Equals(t.State.FilePath, p, StringComparison.OrdinalIgnoreCase));
-            if (!Taken(wanted)) return (wanted, null);
+            if (!Taken(wanted)) return (wanted, null, false);
             if (File.Exists(wanted) && Options.SkipExisting)
-                return (null, Tr.T("«{0}» ya estaba en la carpeta: no se volvió a descargar.", name));
+                return (wanted, Tr.T("«{0}» ya estaba en la carpeta: no se volvió a descargar.", name), true);
             var free = FileNames.FreePath(wanted, Taken);
-            return (free, Tr.T("Ya había un archivo «{0}»: se guardó como «{1}».", name, Path.GetFileName(free)));
+            return (free, Tr.T("Ya había un archivo «{0}»: se guardó como «{1}».", name, Path.GetFileName(free)), false);
         }
     }
 

@@ -27,9 +27,14 @@ public sealed partial class DownloadTask
         string? note = null;
         if (path is null)
         {
-            (path, note) = _owner.ChooseTarget(this, request, probe);
-            if (path is null)
+            bool skip;
+            (path, note, skip) = _owner.ChooseTarget(this, request, probe);
+            if (skip)
             {
+                // Queda apuntando al archivo que ya estaba, con su tamaño.
+                var existing = path;
+                lock (_lock) _downloaded = new FileInfo(existing).Length;
+                Update(st => st with { FilePath = existing });
                 Complete(note);
                 return;
             }

@@ -30,8 +30,7 @@ public sealed partial class DownloadTask
     {
         if (_state.FilePath is { } path) return path;
         var probe = new ProbeResult(request.Url, null, fallbackName, false, null, null, null);
-        var (target, note) = _owner.ChooseTarget(this, request, probe);
-        target ??= Path.Combine(request.Directory ?? "", FileNames.Sanitize(request.FileName ?? fallbackName ?? "descarga"));
+        var (target, note, _) = _owner.ChooseTarget(this, request, probe);
         Update(s => s with { FilePath = target, Note = note ?? s.Note });
         return target;
     }
