@@ -49,6 +49,8 @@ public class EngineTests
         Assert.True(srv.Requests >= 5, $"{srv.Requests} pedidos");
         Assert.False(File.Exists(task.State.FilePath + ".part"));
         Assert.Equal(1.0, task.GetProgress().Fraction);
+        // Lo que consulta FileInfoDialog: sin Content-Disposition, el nombre sale de la dirección.
+        Assert.Equal("big.bin", (await m.Client.ProbeAsync(new DownloadRequest { Url = srv.Url("files/big.bin") }, default)).FileName);
     }
 
     [Fact]

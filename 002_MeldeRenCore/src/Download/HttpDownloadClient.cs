@@ -75,9 +75,11 @@ public sealed class HttpDownloadClient : IDisposable
         var content = resp.Content.Headers;
         bool ranges = resp.StatusCode == HttpStatusCode.PartialContent;
         long? length = ranges ? content.ContentRange?.Length : content.ContentLength;
+        var final = resp.RequestMessage?.RequestUri ?? url;
         var name = content.ContentDisposition?.FileNameStar ?? content.ContentDisposition?.FileName;
-        name = string.IsNullOrWhiteSpace(name) ? null : FileNames.Sanitize(name.Trim('"', ' '));
-        return new ProbeResult(resp.RequestMessage?.RequestUri ?? url, length, name, ranges,
+        // Sin Content-Disposition (casi todo enlace directo), el nombre de la dirección final.
+        name = string.IsNullOrWhiteSpace(name) ? FileNames.FromUrl(final) : FileNames.Sanitize(name.Trim('"', ' '));
+        return new ProbeResult(final, length, name, ranges,
             resp.Headers.ETag?.ToString(), content.LastModified, content.ContentType?.MediaType);
     }
 
