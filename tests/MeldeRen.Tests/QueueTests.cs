@@ -29,6 +29,8 @@ public class QueueTests
         int finished = 0, most = 0;
         queues.QueueFinished += f => { if (f.Id == q.Id) Interlocked.Increment(ref finished); };
         m.TaskStatusChanged += _ => { lock (queues) most = Math.Max(most, m.Tasks.Count(t => t.IsRunning)); };
+        queues.Start(q.Id); // vacía: termina sin avisar, nada que festejar ni apagar
+        Assert.False(queues.IsRunning(q.Id));
         var tasks = Enumerable.Range(1, 3).Select(i =>
         {
             var t = m.Add(new DownloadRequest { Url = srv.Url($"f{i}.bin"), Directory = dir }, autoStart: false);
@@ -138,6 +140,33 @@ public class QueueTests
         queues.Tick();
         Assert.False(queues.IsRunning(q.Id));
         await queues.StopAsync(q.Id);
+
+        // De noche, lunes y martes de 23:51 a 07:00: cada hora es del día en que cayó, la parada del de su arranque.
+        var night = queues.Create("Noche") with
+        {
+            Schedule = new QueueSchedule
+            {
+                StartEnabled = true, StartAt = new TimeOnly(23, 51), StopEnabled = true, StopAt = new TimeOnly(7, 0),
+                Days = [DayOfWeek.Monday, DayOfWeek.Tuesday],
+            },
+        };
+        queues.Save(night);
+        DateOnly? Started() => queues.Get(night.Id)!.LastScheduledStart;
+        DateOnly? Stopped() => queues.Get(night.Id)!.LastScheduledStop;
+        foreach (var (at, start, stop) in new (DateTime, DateOnly?, DateOnly?)[]
+        {
+            (new(2026, 12, 14, 23, 52, 0), new(2026, 12, 14), null),
+            (new(2026, 12, 15, 0, 1, 0), new(2026, 12, 14), null),               // la misma de las 23:51
+            (new(2026, 12, 15, 7, 1, 0), new(2026, 12, 14), new(2026, 12, 15)),
+            (new(2026, 12, 15, 23, 52, 0), new(2026, 12, 15), new(2026, 12, 15)),
+            (new(2026, 12, 16, 7, 1, 0), new(2026, 12, 15), new(2026, 12, 16)),  // miércoles, pero arrancó el martes
+            (new(2026, 12, 16, 23, 52, 0), new(2026, 12, 15), new(2026, 12, 16)), // miércoles no es su día
+        })
+        {
+            now = at;
+            queues.Tick();
+            Assert.Equal((start, stop), (Started(), Stopped()));
+        }
     }
 
     [Fact]

@@ -17,6 +17,8 @@ public sealed class QueueManager
     readonly HashSet<Guid> _running = [];
     readonly Dictionary<Guid, int> _attempts = [];
     readonly Dictionary<Guid, DateTime> _retryAt = [];
+    // Las colas cuya corrida arrancó alguna descarga: solo esas avisan que terminaron.
+    readonly HashSet<Guid> _startedSome = [];
     // Cuota: lo bajado en cada tick y lo visto de cada descarga.
     readonly List<(DateTime At, long Bytes)> _traffic = [];
     readonly Dictionary<Guid, long> _seen = [];
@@ -139,6 +141,7 @@ public sealed class QueueManager
         lock (_lock)
         {
             if (!_queues.Any(q => q.Id == id) || !_running.Add(id)) return;
+            _startedSome.Remove(id);
             foreach (var t in ItemsOf(id)) { _attempts.Remove(t.Id); _retryAt.Remove(t.Id); }
         }
         QueuesChanged?.Invoke();
@@ -185,6 +188,7 @@ public sealed class QueueManager
     void Pump(Guid id)
     {
         DownloadQueue? finished = null;
+        bool ended = false;
         var toStart = new List<DownloadTask>();
         lock (_lock)
         {
@@ -197,6 +201,7 @@ public sealed class QueueManager
             if (MaxActiveCap > 0) limit = Math.Min(limit, MaxActiveCap);
             var pending = items.Where(t => IsPending(t, q, now)).ToList();
             toStart.AddRange(pending.Take(Math.Max(0, limit - active)));
+            if (toStart.Count > 0) _startedSome.Add(id);
             var waitingRetry = items.Where(t => !t.IsRunning && t.Status == DownloadStatus.Error
                                                 && _attempts.GetValueOrDefault(t.Id) <= q.Retries && !toStart.Contains(t))
                                     .Select(t => _retryAt.GetValueOrDefault(t.Id, now)).ToList();
@@ -209,15 +214,13 @@ public sealed class QueueManager
             else if (active == 0 && pending.Count == 0)
             {
                 _running.Remove(id);
-                finished = q;
+                ended = true;
+                if (_startedSome.Remove(id)) finished = q;
             }
         }
         foreach (var t in toStart) _ = t.StartAsync();
-        if (finished is not null)
-        {
-            QueuesChanged?.Invoke();
-            QueueFinished?.Invoke(finished);
-        }
+        if (ended) QueuesChanged?.Invoke();
+        if (finished is not null) QueueFinished?.Invoke(finished);
     }
 
     /// <summary>Cada 10 s, desde un hilo del pool: la programación (Pro) y la cuota.</summary>
@@ -231,22 +234,22 @@ public sealed class QueueManager
     void TickLocked()
     {
         var now = _clock();
-        var today = DateOnly.FromDateTime(now);
         if (SchedulesEnabled)
         {
             foreach (var q in Queues)
             {
                 var s = q.Schedule;
-                bool day = s.OnceOn is { } once ? once == today : s.Days.Count == 0 || s.Days.Contains(now.DayOfWeek);
-                if (!day) continue;
-                if (s.StartEnabled && q.LastScheduledStart != today && Due(now, s.StartAt))
+                bool IsDay(DateOnly d) => s.OnceOn is { } once ? once == d : s.Days.Count == 0 || s.Days.Contains(d.DayOfWeek);
+                // Cada hora cuenta en el día en que cayó; la parada, en el día de su arranque (23:00 → 07:00).
+                if (s.StartEnabled && DueOn(now, s.StartAt) is { } startDay && IsDay(startDay) && q.LastScheduledStart != startDay)
                 {
-                    Save(q with { LastScheduledStart = today });
+                    Save(q with { LastScheduledStart = startDay });
                     Start(q.Id);
                 }
-                if (s.StopEnabled && Get(q.Id) is { } current && current.LastScheduledStop != today && Due(now, s.StopAt))
+                if (s.StopEnabled && DueOn(now, s.StopAt) is { } stopDay && IsDay(s.StopAt < s.StartAt ? stopDay.AddDays(-1) : stopDay)
+                    && Get(q.Id) is { } current && current.LastScheduledStop != stopDay)
                 {
-                    Save(current with { LastScheduledStop = today });
+                    Save(current with { LastScheduledStop = stopDay });
                     StopAsync(q.Id).Wait();
                 }
             }
@@ -255,11 +258,12 @@ public sealed class QueueManager
         foreach (var id in Queues.Select(q => q.Id)) Pump(id);
     }
 
-    /// <summary>La hora llegó hace menos de un cuarto de hora (un tick perdido no la salta).</summary>
-    static bool Due(DateTime now, TimeOnly at)
+    /// <summary>El día en que cayó la hora, si llegó hace menos de un cuarto de hora (un tick perdido
+    /// no la salta); null si no.</summary>
+    static DateOnly? DueOn(DateTime now, TimeOnly at)
     {
         var since = TimeOnly.FromDateTime(now) - at;
-        return since < TimeSpan.FromMinutes(15);
+        return since < TimeSpan.FromMinutes(15) ? DateOnly.FromDateTime(now - since) : null;
     }
 
     void CheckQuota(DateTime now)
