@@ -69,6 +69,34 @@ public class QueueTests
     }
 
     [Fact]
+    public async Task EveryStart_WaitsForAPlaceUnderMaxActive()
+    {
+        var data = Data(300 * 1024);
+        using var srv = Slow(data, 10);
+        var (m, store, dir) = NewManager();
+        m.MaxActive = 2; // Free, como App.ApplySettings
+        var queues = new QueueManager(m, store, null) { MaxActiveCap = 2 };
+        var q = queues.Create("Dos") with { MaxActive = 2 };
+        queues.Save(q);
+        int most = 0;
+        m.TaskStatusChanged += _ => { lock (queues) most = Math.Max(most, m.Tasks.Count(t => t.IsRunning)); };
+        DownloadTask New(string name, bool start) => m.Add(new DownloadRequest { Url = srv.Url(name), Directory = dir }, start);
+
+        var all = new List<DownloadTask> { New("l1.bin", true), New("l2.bin", true) };       // desde la lista
+        foreach (var name in new[] { "q1.bin", "q2.bin" }) { all.Add(New(name, false)); queues.Add(all[^1], q.Id); }
+        queues.Start(q.Id);                                                                 // la cola
+        foreach (var name in new[] { "r1.bin", "r2.bin", "r3.bin" })
+        {
+            all.Add(New(name, false));
+            _ = all[^1].StartAsync();                                                       // «Reanudar» de la fila
+        }
+        foreach (var t in all) await WaitEnd(t);
+        Assert.All(all, t => Assert.Equal(data, File.ReadAllBytes(t.State.FilePath!)));
+        Assert.Equal(2, most);
+        await Until(() => !queues.IsRunning(q.Id));
+    }
+
+    [Fact]
     public void MoveRemoveAndDelete_KeepOrder_AndSurviveNewManager()
     {
         var (m, store, dir) = NewManager();

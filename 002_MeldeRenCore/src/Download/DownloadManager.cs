@@ -119,20 +119,30 @@ public sealed class DownloadManager : IDisposable
         }
     }
 
+    bool HasRoom() => _maxActive <= 0 || _tasks.Count(t => t.IsRunning) < _maxActive;
+
+    /// <summary>Arranca ya si hay lugar; si no, la deja esperando el suyo.</summary>
+    internal Task StartOrWait(DownloadTask task)
+    {
+        lock (_lock)
+        {
+            // Dentro del candado: dos arranques a la vez no cuentan el mismo lugar libre.
+            if (task.IsRunning || HasRoom()) return task.Run();
+        }
+        Enqueue(task);
+        return Task.CompletedTask;
+    }
+
     void Pump()
     {
-        while (true)
+        lock (_lock)
         {
-            DownloadTask? next;
-            lock (_lock)
+            if (_disposed || _held) return;
+            while (_waiting.FirstOrDefault() is { } next && HasRoom())
             {
-                if (_disposed || _held) return;
-                int running = _tasks.Count(t => t.IsRunning);
-                next = _waiting.FirstOrDefault();
-                if (next is null || (_maxActive > 0 && running >= _maxActive)) return;
                 _waiting.Remove(next);
+                _ = next.Run();
             }
-            _ = next.StartAsync();
         }
     }
 

@@ -85,9 +85,13 @@ public sealed partial class DownloadTask
         };
     }
 
-    /// <summary>Arranca o reanuda ya, sin esperar lugar. La tarea termina cuando la transferencia
-    /// se detiene (completa, en pausa o con error).</summary>
-    public Task StartAsync()
+    /// <summary>Arranca o reanuda. Si ya corren <see cref="DownloadManager.MaxActive"/>, espera su lugar
+    /// en la lista (Queued) y la tarea termina enseguida; si no, termina cuando la transferencia se
+    /// detiene (completa, en pausa o con error).</summary>
+    public Task StartAsync() => _owner.StartOrWait(this);
+
+    /// <summary>Arranca ya; solo el manager, que lleva la cuenta de las que corren.</summary>
+    internal Task Run()
     {
         lock (_lock)
         {

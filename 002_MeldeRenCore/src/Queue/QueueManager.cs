@@ -154,7 +154,7 @@ public sealed class QueueManager
         {
             if (!_running.Remove(id)) return;
         }
-        await Task.WhenAll(ItemsOf(id).Where(t => t.IsRunning).Select(t => t.PauseAsync()));
+        await Task.WhenAll(ItemsOf(id).Where(t => t.IsRunning || t.Status == DownloadStatus.Queued).Select(t => t.PauseAsync()));
         QueuesChanged?.Invoke();
     }
 
@@ -178,7 +178,7 @@ public sealed class QueueManager
 
     bool IsPending(DownloadTask t, DownloadQueue q, DateTime now) => !t.IsRunning && t.Status switch
     {
-        DownloadStatus.Paused or DownloadStatus.Queued => true,
+        DownloadStatus.Paused => true,
         DownloadStatus.Error => _attempts.GetValueOrDefault(t.Id) <= q.Retries
                                 && (!_retryAt.TryGetValue(t.Id, out var at) || at <= now),
         _ => false,
@@ -196,7 +196,8 @@ public sealed class QueueManager
             if (q is null || !_running.Contains(id) || _quotaReached) return;
             var now = _clock();
             var items = ItemsOf(id);
-            int active = items.Count(t => t.IsRunning);
+            // Las que esperan lugar en el manager (Queued) ya cuentan para el tope de la cola.
+            int active = items.Count(t => t.IsRunning || t.Status == DownloadStatus.Queued);
             int limit = q.MaxActive > 0 ? q.MaxActive : int.MaxValue;
             if (MaxActiveCap > 0) limit = Math.Min(limit, MaxActiveCap);
             var pending = items.Where(t => IsPending(t, q, now)).ToList();
