@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media.Animation;
 using System.Windows.Threading;
 using MeldeRen.App.Controls;
 using MeldeRen.App.Dialogs;
@@ -36,7 +37,8 @@ public sealed class MainWindow : ZalnenixWindow
         MinWidth = 720;
         MinHeight = 420;
         WindowStartupLocation = WindowStartupLocation.CenterScreen;
-        if (_app.Settings.MainWindowPlacement is { } p && p.Width > 200 && p.Height > 150)
+        // «Recordar la sesión»: donde y como quedó; si no, centrada.
+        if (_app.Settings.RestoreSession && _app.Settings.MainWindowPlacement is { } p && p.Width > 200 && p.Height > 150)
         {
             WindowStartupLocation = WindowStartupLocation.Manual;
             (Left, Top, Width, Height) = (p.Left, p.Top, p.Width, p.Height);
@@ -101,25 +103,53 @@ public sealed class MainWindow : ZalnenixWindow
     private void BuildList()
     {
         var grid = new GridView();
-        // La primera columna lleva el botón de la fila (pausar, reanudar o abrir) y el nombre.
+        // La primera columna lleva la marca de la fila nueva, el botón de la fila (pausar, reanudar o
+        // abrir), el tipo en su recuadro y el nombre con el detalle debajo.
         var name = new FrameworkElementFactory(typeof(StackPanel));
         name.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        var mark = new FrameworkElementFactory(typeof(Border));
+        mark.SetValue(WidthProperty, 3.0);
+        mark.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
+        mark.SetResourceReference(Border.BackgroundProperty, "Brush.Acc");
+        mark.SetBinding(VisibilityProperty, new Binding(nameof(DownloadRow.IsNew)) { Converter = new BooleanToVisibilityConverter() });
+        mark.AddHandler(LoadedEvent, new RoutedEventHandler((s, _) => MarkNew((Border)s)));
+        name.AppendChild(mark);
         var action = new FrameworkElementFactory(typeof(Button));
         action.SetBinding(ContentProperty, new Binding(nameof(DownloadRow.ActionIcon)));
         action.SetBinding(ToolTipProperty, new Binding(nameof(DownloadRow.ActionTip)));
-        action.SetValue(FontFamilyProperty, new System.Windows.Media.FontFamily("Material Symbols Outlined"));
+        action.SetValue(FontFamilyProperty, new System.Windows.Media.FontFamily(new Uri("pack://application:,,,/"), "./Fonts/#Material Symbols Outlined"));
         action.SetValue(WidthProperty, 26.0);
         action.SetValue(MarginProperty, new Thickness(0, 0, 8, 0));
         action.AddHandler(System.Windows.Controls.Primitives.ButtonBase.ClickEvent, new RoutedEventHandler((s, _) =>
             RowAction((DownloadRow)((FrameworkElement)s).DataContext)));
         name.AppendChild(action);
+        var tile = new FrameworkElementFactory(typeof(Border));
+        tile.SetValue(WidthProperty, 28.0);
+        tile.SetValue(HeightProperty, 28.0);
+        tile.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
+        tile.SetValue(MarginProperty, new Thickness(0, 0, 8, 0));
+        tile.SetBinding(Border.BackgroundProperty, new Binding(nameof(DownloadRow.TileBg)));
+        var glyph = new FrameworkElementFactory(typeof(TextBlock));
+        glyph.SetResourceReference(StyleProperty, "Sym");
+        glyph.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Icon)));
+        glyph.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(DownloadRow.TileFg)));
+        glyph.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
+        glyph.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        tile.AppendChild(glyph);
+        name.AppendChild(tile);
+        var lines = new FrameworkElementFactory(typeof(StackPanel));
+        lines.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         var text = new FrameworkElementFactory(typeof(TextBlock));
         text.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.FileName)));
-        text.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        name.AppendChild(text);
+        lines.AppendChild(text);
+        var detail = new FrameworkElementFactory(typeof(TextBlock));
+        detail.SetResourceReference(StyleProperty, "Muted");
+        detail.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Detail)));
+        lines.AppendChild(detail);
+        name.AppendChild(lines);
         grid.Columns.Add(Column(Tr.T("Nombre"), nameof(DownloadRow.FileName), 360, new DataTemplate { VisualTree = name }));
         grid.Columns.Add(Column(Tr.T("Tamaño"), nameof(DownloadRow.Size), 90, sortBy: nameof(DownloadRow.SizeBytes)));
-        grid.Columns.Add(Column(Tr.T("Estado"), nameof(DownloadRow.Status), 200, sortBy: nameof(DownloadRow.StatusLabel)));
+        grid.Columns.Add(Column(Tr.T("Estado"), nameof(DownloadRow.Status), 200, StatusTemplate(), nameof(DownloadRow.StatusLabel)));
         grid.Columns.Add(Column(Tr.T("Velocidad"), nameof(DownloadRow.Speed), 90, sortBy: nameof(DownloadRow.SpeedValue)));
         grid.Columns.Add(Column(Tr.T("Tiempo restante"), nameof(DownloadRow.Eta), 100));
         grid.Columns.Add(Column(Tr.T("Agregada"), nameof(DownloadRow.Added), 120, sortBy: nameof(DownloadRow.AddedAt)));
@@ -135,6 +165,54 @@ public sealed class MainWindow : ZalnenixWindow
         _list.SelectionChanged += (_, _) => ShowDetails();
         _list.ContextMenu = new ContextMenu();
         _list.ContextMenuOpening += (_, e) => { if (!FillMenu()) e.Handled = true; };
+    }
+
+    /// <summary>El estado en el color de su tono y, mientras corre o espera, la barra con el porcentaje.</summary>
+    private static DataTemplate StatusTemplate()
+    {
+        var cell = new FrameworkElementFactory(typeof(StackPanel));
+        cell.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
+        var status = new FrameworkElementFactory(typeof(TextBlock), "status");
+        status.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Status)));
+        cell.AppendChild(status);
+        var progress = new FrameworkElementFactory(typeof(StackPanel));
+        progress.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
+        progress.SetBinding(VisibilityProperty, new Binding(nameof(DownloadRow.ShowProgress)) { Converter = new BooleanToVisibilityConverter() });
+        var bar = new FrameworkElementFactory(typeof(ProgressBar));
+        bar.SetBinding(System.Windows.Controls.Primitives.RangeBase.ValueProperty, new Binding(nameof(DownloadRow.Percent)));
+        bar.SetValue(WidthProperty, 130.0);
+        bar.SetValue(HeightProperty, 4.0);
+        bar.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
+        progress.AppendChild(bar);
+        var pct = new FrameworkElementFactory(typeof(TextBlock));
+        pct.SetResourceReference(StyleProperty, "Muted");
+        pct.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.PctLabel)));
+        progress.AppendChild(pct);
+        cell.AppendChild(progress);
+        var template = new DataTemplate { VisualTree = cell };
+        foreach (var (tone, brush) in new[] { (RowTone.Done, "Brush.Acc"), (RowTone.Error, "Brush.Err"), (RowTone.Paused, "Brush.Muted"), (RowTone.Waiting, "Brush.Faint") })
+        {
+            var trigger = new DataTrigger { Binding = new Binding(nameof(DownloadRow.Tone)), Value = tone };
+            trigger.Setters.Add(new Setter(TextBlock.ForegroundProperty, new DynamicResourceExtension(brush), "status"));
+            template.Triggers.Add(trigger);
+        }
+        return template;
+    }
+
+    /// <summary>La marca de la fila nueva: con «Animaciones» se desvanece; sin ellas, se ve y se va.</summary>
+    private void MarkNew(Border mark)
+    {
+        var left = mark.DataContext is DownloadRow { IsNew: true } row
+            ? TimeSpan.FromSeconds(3) - (DateTimeOffset.Now - row.Task.State.CreatedAt) : TimeSpan.Zero;
+        if (left <= TimeSpan.Zero)
+        {
+            mark.Opacity = 0;
+            return;
+        }
+        AnimationTimeline go = _app.Settings.Animations
+            ? new DoubleAnimation(1, 0, left)
+            : new DoubleAnimationUsingKeyFrames { KeyFrames = { new DiscreteDoubleKeyFrame(0, KeyTime.FromTimeSpan(left)) } };
+        mark.BeginAnimation(OpacityProperty, go);
     }
 
     private static GridViewColumn Column(string header, string path, double width, DataTemplate? template = null, string? sortBy = null)
@@ -185,6 +263,10 @@ public sealed class MainWindow : ZalnenixWindow
             _nav.Items.Add(new ListBoxItem { Content = NavLabel(FolderUi.Glyph(c), c.Name, FolderUi.IconBrush(c), settings.ShowNavIcons), Tag = c.Name });
         _nav.SelectedItem = _nav.Items.Cast<ListBoxItem>().FirstOrDefault(i => Equals(i.Tag, selected)) ?? _nav.Items[0];
         _details.Visibility = settings.ShowDetailsPanel ? Visibility.Visible : Visibility.Collapsed;
+        // «Densidad»: compacta junta más las filas.
+        var row = new Style(typeof(ListViewItem));
+        row.Setters.Add(new Setter(PaddingProperty, settings.Density == Density.Compact ? new Thickness(0, 1, 0, 1) : new Thickness(0, 5, 0, 5)));
+        _list.ItemContainerStyle = row;
     }
 
     private static object NavLabel(string glyph, string text, System.Windows.Media.Brush? brush, bool icons)
