@@ -63,7 +63,6 @@ public sealed record AppSettings
         new("Comprimidos", "Comprimidos", ["zip", "rar", "7z", "tar", "gz", "bz2", "xz"]),
         new("Documentos", "Documentos", ["pdf", "doc", "docx", "xls", "xlsx", "ppt", "pptx", "txt", "epub"]),
         new("Programas", "Programas", ["exe", "msi", "msix", "appx"]),
-        new("General", "", []),
     ];
     public int MaxSimultaneous { get; init; } = 2;
     public int AutoRetries { get; init; } = 2;
@@ -157,7 +156,7 @@ public sealed record AppSettings
     public string FolderFor(string categoryName)
     {
         var c = Categories.FirstOrDefault(c => c.Name == categoryName);
-        if (c is null || categoryName == "General" || string.IsNullOrWhiteSpace(c.Folder)) return DownloadFolder;
+        if (c is null || string.IsNullOrWhiteSpace(c.Folder)) return DownloadFolder;
         if (Path.IsPathRooted(c.Folder)) return c.Folder;
         return CategorySubfolders ? Path.Combine(DownloadFolder, c.Folder) : DownloadFolder;
     }

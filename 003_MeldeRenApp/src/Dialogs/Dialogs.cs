@@ -190,11 +190,7 @@ public sealed record QueueDraft
     /// Seven flags, the first five on.
     /// </summary>
     public IReadOnlyList<bool> Days { get; init; } = [true, true, true, true, true, false, false];
-    /// <summary>
-    /// In a custom format "/" is the current culture's date separator, so the text may not
-    /// literally contain slashes.
-    /// </summary>
-    public string Date { get; init; } = DateTime.Today.ToString("dd/MM/yyyy");
+    public string Date { get; init; } = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
 
     public QueueFinishAction Action { get; init; }
     public bool Notify { get; init; } = true;

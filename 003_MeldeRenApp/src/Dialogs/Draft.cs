@@ -173,8 +173,8 @@ public sealed class Draft
             MaxActive = q.MaxActive,
             Retries = q.Retries,
             Sched = s.StartEnabled,
-            Start = s.StartAt.ToString("HH:mm"),
-            End = s.StopEnabled ? s.StopAt.ToString("HH:mm") : "",
+            Start = s.StartAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture),
+            End = s.StopEnabled ? s.StopAt.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) : "",
             Mode = s.OnceOn is not null ? "once" : s.Days.Count > 0 ? "days" : "daily",
             Days = days.Select(d => s.Days.Count > 0 ? s.Days.Contains(d)
                                                      : (int)d is >= 1 and <= 5).ToList(),

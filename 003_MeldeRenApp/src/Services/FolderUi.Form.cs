@@ -131,8 +131,8 @@ public static partial class FolderUi
             Select(_color, existing?.Color ?? "");
             foreach (var (day, toggle) in _days) toggle.IsChecked = existing?.Days.Contains(day) == true;
             _hours.IsChecked = existing?.From is not null || existing?.To is not null;
-            _from.Text = existing?.From?.ToString("HH:mm") ?? "22:00";
-            _to.Text = existing?.To?.ToString("HH:mm") ?? "06:00";
+            _from.Text = existing?.From?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? "22:00";
+            _to.Text = existing?.To?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) ?? "06:00";
             _sites.Text = existing is null ? "" : string.Join(" ", existing.Sites);
             _min.Text = existing?.MinSizeMB?.ToString() ?? "";
             _max.Text = existing?.MaxSizeMB?.ToString() ?? "";

@@ -31,7 +31,8 @@ public sealed class UpdateService(App app)
             await app.Dispatcher.InvokeAsync(() =>
             {
                 app.SaveSettingsQuietly(app.Settings with { LastUpdateCheck = DateTimeOffset.Now });
-                if (offer is not null) new UpdateWindow(offer).Show();
+                // Modal: sus botones IsCancel («Más tarde», «Cancelar») solo cierran una ventana abierta con ShowDialog.
+                if (offer is not null) new UpdateWindow(offer).ShowDialog();
             });
         }
         catch (Exception ex) when (ex is HttpRequestException or IOException or InvalidDataException or TaskCanceledException)
