@@ -129,9 +129,7 @@ public sealed class MainWindow : ZalnenixWindow
         tile.SetValue(Border.CornerRadiusProperty, new CornerRadius(6));
         tile.SetValue(MarginProperty, new Thickness(0, 0, 8, 0));
         tile.SetBinding(Border.BackgroundProperty, new Binding(nameof(DownloadRow.TileBg)));
-        var glyph = new FrameworkElementFactory(typeof(TextBlock));
-        glyph.SetResourceReference(StyleProperty, "Sym");
-        glyph.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Icon)));
+        var glyph = Bound(nameof(DownloadRow.Icon), "Sym");
         glyph.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(DownloadRow.TileFg)));
         glyph.SetValue(HorizontalAlignmentProperty, HorizontalAlignment.Center);
         glyph.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
@@ -139,13 +137,8 @@ public sealed class MainWindow : ZalnenixWindow
         name.AppendChild(tile);
         var lines = new FrameworkElementFactory(typeof(StackPanel));
         lines.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        var text = new FrameworkElementFactory(typeof(TextBlock));
-        text.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.FileName)));
-        lines.AppendChild(text);
-        var detail = new FrameworkElementFactory(typeof(TextBlock));
-        detail.SetResourceReference(StyleProperty, "Muted");
-        detail.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Detail)));
-        lines.AppendChild(detail);
+        lines.AppendChild(Bound(nameof(DownloadRow.FileName)));
+        lines.AppendChild(Bound(nameof(DownloadRow.Detail), "Muted"));
         name.AppendChild(lines);
         grid.Columns.Add(Column(Tr.T("Nombre"), nameof(DownloadRow.FileName), 360, new DataTemplate { VisualTree = name }));
         grid.Columns.Add(Column(Tr.T("Tamaño"), nameof(DownloadRow.Size), 90, sortBy: nameof(DownloadRow.SizeBytes)));
@@ -172,8 +165,8 @@ public sealed class MainWindow : ZalnenixWindow
     {
         var cell = new FrameworkElementFactory(typeof(StackPanel));
         cell.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
-        var status = new FrameworkElementFactory(typeof(TextBlock), "status");
-        status.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.Status)));
+        var status = Bound(nameof(DownloadRow.Status));
+        status.Name = "status";
         cell.AppendChild(status);
         var progress = new FrameworkElementFactory(typeof(StackPanel));
         progress.SetValue(StackPanel.OrientationProperty, Orientation.Horizontal);
@@ -184,10 +177,7 @@ public sealed class MainWindow : ZalnenixWindow
         bar.SetValue(HeightProperty, 4.0);
         bar.SetValue(MarginProperty, new Thickness(0, 0, 6, 0));
         progress.AppendChild(bar);
-        var pct = new FrameworkElementFactory(typeof(TextBlock));
-        pct.SetResourceReference(StyleProperty, "Muted");
-        pct.SetBinding(TextBlock.TextProperty, new Binding(nameof(DownloadRow.PctLabel)));
-        progress.AppendChild(pct);
+        progress.AppendChild(Bound(nameof(DownloadRow.PctLabel), "Muted"));
         cell.AppendChild(progress);
         var template = new DataTemplate { VisualTree = cell };
         foreach (var (tone, brush) in new[] { (RowTone.Done, "Brush.Acc"), (RowTone.Error, "Brush.Err"), (RowTone.Paused, "Brush.Muted"), (RowTone.Waiting, "Brush.Faint") })
@@ -197,6 +187,15 @@ public sealed class MainWindow : ZalnenixWindow
             template.Triggers.Add(trigger);
         }
         return template;
+    }
+
+    /// <summary>Un texto ligado a una propiedad de la fila, con su estilo si lo lleva.</summary>
+    private static FrameworkElementFactory Bound(string path, string? style = null)
+    {
+        var text = new FrameworkElementFactory(typeof(TextBlock));
+        if (style is not null) text.SetResourceReference(StyleProperty, style);
+        text.SetBinding(TextBlock.TextProperty, new Binding(path));
+        return text;
     }
 
     /// <summary>La marca de la fila nueva: con «Animaciones» se desvanece; sin ellas, se ve y se va.</summary>
