@@ -77,6 +77,17 @@ public class MediaTests
         Assert.Equal(Path.Combine(dir, "clip (2).ts"), again.State.FilePath);
         Assert.Equal(p[0].Concat(p[1]).Concat(p[2]).Concat(p[3]).ToArray(), File.ReadAllBytes(task.State.FilePath!));
 
+        // Con SkipExisting se queda el que ya estaba: tras las listas no se pide ninguna parte.
+        m.Options = m.Options with { SkipExisting = true };
+        File.WriteAllText(task.State.FilePath!, "previo");
+        var served = srv.Requests;
+        var skipped = await WaitEnd(AddLikeTheApp(m, json, dir));
+        Assert.Equal((DownloadStatus.Completed, task.State.FilePath, 6L), (skipped.Status, skipped.State.FilePath, skipped.State.DownloadedBytes));
+        Assert.Contains("no se volvió a descargar", skipped.State.Note);
+        Assert.Equal((2, "previo"), (srv.Requests - served, File.ReadAllText(task.State.FilePath!)));
+        Assert.False(Directory.Exists(task.State.FilePath + ".parts"));
+        m.Options = m.Options with { SkipExisting = false };
+
         // Partes que no son video: ffmpeg no puede unirlas, y eso se dice con su texto, no como un corte de red.
         Ffmpeg.Override = FfmpegPath;
         var merge = await WaitEnd(AddLikeTheApp(m, json, dir));
@@ -169,5 +180,13 @@ public class MediaTests
         Assert.False(m.Bridge.Complete(job.Id, data));
         await WaitEnd(task);
         Assert.Equal(data, File.ReadAllBytes(task.State.FilePath!));
+
+        // Con SkipExisting el mismo nombre no manda nada al navegador ni toca el archivo.
+        m.Options = m.Options with { SkipExisting = true };
+        var skipped = await WaitEnd(AddLikeTheApp(m, json, dir), 5);
+        Assert.Equal((DownloadStatus.Completed, task.State.FilePath), (skipped.Status, skipped.State.FilePath));
+        Assert.Empty(m.Bridge.TakeJobs(6));
+        Assert.Equal(data, File.ReadAllBytes(task.State.FilePath!));
+        Assert.False(File.Exists(task.State.FilePath + ".part"));
     }
 }

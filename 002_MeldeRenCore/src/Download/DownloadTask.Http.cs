@@ -31,11 +31,7 @@ public sealed partial class DownloadTask
             (path, note, skip) = _owner.ChooseTarget(this, request, probe);
             if (skip)
             {
-                // Queda apuntando al archivo que ya estaba, con su tamaño.
-                var existing = path;
-                lock (_lock) _downloaded = new FileInfo(existing).Length;
-                Update(st => st with { FilePath = existing });
-                Complete(note);
+                CompleteSkipped(path, note);
                 return;
             }
         }
@@ -76,6 +72,14 @@ public sealed partial class DownloadTask
 
         File.Move(path + ".part", path, overwrite: true);
         Complete();
+    }
+
+    /// <summary>Con SkipExisting: queda apuntando al archivo que ya estaba, con su tamaño, y no se baja nada.</summary>
+    void CompleteSkipped(string existing, string? note)
+    {
+        lock (_lock) _downloaded = new FileInfo(existing).Length;
+        Update(st => st with { FilePath = existing });
+        Complete(note);
     }
 
     async Task<ProbeResult> ProbePreferringHttpsAsync(DownloadRequest request, DownloadOptions options, CancellationToken ct)

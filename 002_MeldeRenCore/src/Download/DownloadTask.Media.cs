@@ -26,11 +26,17 @@ public sealed partial class DownloadTask
             ? _owner.Bridge.FetchAsync(request, url, range?.Offset, range?.Length, ct)
             : _owner.Client.GetBytesAsync(request, url, range?.Offset, range is null ? null : range.Offset + range.Length - 1, ct);
 
-    string TargetFor(DownloadRequest request, string? fallbackName)
+    /// <summary>El destino; null si ya estaba y, con SkipExisting, quedó terminada sin bajar nada.</summary>
+    string? TargetFor(DownloadRequest request, string? fallbackName)
     {
         if (_state.FilePath is { } path) return path;
         var probe = new ProbeResult(request.Url, null, fallbackName, false, null, null, null);
-        var (target, note, _) = _owner.ChooseTarget(this, request, probe);
+        var (target, note, skip) = _owner.ChooseTarget(this, request, probe);
+        if (skip)
+        {
+            CompleteSkipped(target, note);
+            return null;
+        }
         Update(s => s with { FilePath = target, Note = note ?? s.Note });
         return target;
     }
@@ -63,6 +69,7 @@ public sealed partial class DownloadTask
         var ext = Ffmpeg.Find() is null ? ".ts" : ".mp4";
         var target = TargetFor(request with { FileName = request.FileName is { } f ? Path.ChangeExtension(f, ext) : null },
             (FileNames.FromUrl(request.Url) is { } n ? Path.GetFileNameWithoutExtension(n) : "video") + ext);
+        if (target is null) return;
         var parts = target + ".parts";
         Directory.CreateDirectory(parts);
         var all = tracks.SelectMany((segs, t) => segs.Select((s, i) => (Track: t, Index: i, Segment: s))).ToList();
@@ -211,6 +218,7 @@ public sealed partial class DownloadTask
         var request = _state.Request;
         _owner.Bridge.EnsureEnabled();
         var target = TargetFor(request, FileNames.FromUrl(request.Url));
+        if (target is null) return;
         var part = target + ".part";
         long offset = File.Exists(part) ? new FileInfo(part).Length : 0;
         lock (_lock) _downloaded = offset;
