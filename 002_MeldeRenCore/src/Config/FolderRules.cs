@@ -120,7 +120,7 @@ public static class FolderRules
         if (url == null) return "";
         // For a blob URL the host is read from the URL after the five-character "blob:" prefix, so
         // a blob of a site's page still counts as that site.
-        if (url.Scheme == "blob" && Uri.TryCreate(url.OriginalString.Length > 5 ? url.OriginalString[5..] : "", UriKind.Absolute, out var inner))
+        if (url.IsAbsoluteUri && url.Scheme == "blob" && Uri.TryCreate(url.OriginalString.Length > 5 ? url.OriginalString[5..] : "", UriKind.Absolute, out var inner))
             return inner.Host;
         return url.IsAbsoluteUri ? url.Host : "";
     }
