@@ -75,9 +75,11 @@ public partial class SchedulerWindow : ZalnenixWindow
         _loading = true;
         var items = _app.Queues.Queues.Select(q => new QueueItem(q, _app.Queues.IsRunning(q.Id))).ToList();
         QueueBox.ItemsSource = items;
-        // If the selected queue no longer exists, the first queue is shown. With no queues, the
-        // selection is null.
-        QueueBox.SelectedItem = items.FirstOrDefault(i => i.Queue.Id == _selected) ?? items.FirstOrDefault();
+        // If the selected queue no longer exists, the first queue is shown and becomes the selected
+        // one, with its own form. With no queues, the selection is null.
+        var shown = items.FirstOrDefault(i => i.Queue.Id == _selected) ?? items.FirstOrDefault();
+        if (shown != null && shown.Queue.Id != _selected) { _selected = shown.Queue.Id; keepForm = false; }
+        QueueBox.SelectedItem = shown;
         _loading = false;
         if (!keepForm) LoadForm();
         UpdateState();
