@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using MeldeRen.App.Controls;
-using MeldeRen.App.Services;
 using MeldeRen.Core.Config;
 using MeldeRen.Core.Download;
 using MeldeRen.Core.Localization;
