@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using MeldeRen.App.Controls;
-using MeldeRen.App.Services;
 using Microsoft.Win32;
 using MeldeRen.Core.Config;
 using MeldeRen.Core.Download;

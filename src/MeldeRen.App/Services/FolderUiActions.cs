@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using MeldeRen.App.Controls;
 using MeldeRen.App.Dialogs;
-using MeldeRen.App.Services;
 using MeldeRen.Core.Config;
 using MeldeRen.Core.Download;
 using MeldeRen.Core.Localization;

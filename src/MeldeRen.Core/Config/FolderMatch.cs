@@ -1,5 +1,3 @@
-using MeldeRen.Core.Config;
-
 namespace MeldeRen.Core.Config;
 
 /// <summary>
