@@ -89,7 +89,7 @@ public partial class App : Application
         Localizer.Start(Settings.Language);
 
         // Los términos los acepta el instalador (AcceptedTerms).
-        if (Math.Max(Settings.AcceptedTermsVersion, TermsAcceptedInInstaller()) < 1)
+        if (Math.Max(Settings.AcceptedTermsVersion, TermsAcceptedInInstaller()) < TermsWindow.Version)
         {
             // La ventana se muestra antes de la principal: aplicamos el tema antes.
             ThemeManager.Apply(Settings);
@@ -98,9 +98,7 @@ public partial class App : Application
                 Shutdown();
                 return;
             }
-            // Only version 1 is written. If the check above is raised to a higher version, this
-            // value must follow it or the window will reappear on every launch.
-            Settings = Settings with { AcceptedTermsVersion = 1 };
+            Settings = Settings with { AcceptedTermsVersion = TermsWindow.Version };
             Settings.Save(AppSettings.DefaultPath);
         }
         License = LicenseVerifier.Verify(LicenseStore.Load());
