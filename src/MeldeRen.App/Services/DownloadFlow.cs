@@ -33,17 +33,17 @@ public sealed class DownloadFlow
 
     public void AskForUrl(Window? owner)
     {
-        var db = new AddUrlDialog { Owner = VisibleOwner(owner) };
-        if (db.ShowDialog() != true || db.Result.Count == 0) return;
+        var dialog = new AddUrlDialog { Owner = VisibleOwner(owner) };
+        if (dialog.ShowDialog() != true || dialog.Result.Count == 0) return;
 
         // Desde la cola lleva a ella; si no, el diálogo decide por archivo.
-        if (db.Queue is { } q)
+        if (dialog.Queue is { } q)
         {
-            foreach (var r in db.Result)
+            foreach (var r in dialog.Result)
             {
                 // A null size is passed because nothing is known about the file yet; the chosen
                 // queue wins, so ApplyActions does not move the download again.
-                var (req, rule) = Place(r, null, db.Folder);
+                var (req, rule) = Place(r, null, dialog.Folder);
                 var t = app.Downloads.Add(req, autoStart: false);
                 app.Queues.Add(t, q);
                 ApplyActions(t, rule, queueChosen: true);
@@ -52,17 +52,17 @@ public sealed class DownloadFlow
         }
 
         // Con una sola descarga el ajuste aplica; con varias se encolan sin diálogo.
-        if (db.Result.Count == 1) Add(db.Result[0], owner, fixedFolder: db.Folder);
-        else AddMany(db.Result, owner, db.Folder);
+        if (dialog.Result.Count == 1) Add(dialog.Result[0], owner, fixedFolder: dialog.Folder);
+        else AddMany(dialog.Result, owner, dialog.Folder);
     }
 
     public void AskForBatch(Window? owner)
     {
         // Without Pro the batch opens only if the Pro offer is accepted.
         if (!app.IsPro && !app.OfferPro(VisibleOwner(owner), Tr.T("La descarga por lotes"))) return;
-        var db = new BatchDialog { Owner = VisibleOwner(owner) };
-        if (db.ShowDialog() != true) return;
-        AddAll(db.Result, db.StartNow);
+        var dialog = new BatchDialog { Owner = VisibleOwner(owner) };
+        if (dialog.ShowDialog() != true) return;
+        AddAll(dialog.Result, dialog.StartNow);
     }
 
     private void AddAll(IEnumerable<DownloadRequest> requests, bool start, string? fixedFolder = null)
