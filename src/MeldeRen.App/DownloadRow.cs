@@ -60,8 +60,8 @@ public sealed class DownloadRow : INotifyPropertyChanged
         _statusLabel = "";
         _detail = "";
         _pctLabel = "";
-        _icon = "\uE873";
-        _actionIcon = "\uE037";
+        _icon = Icons.Description;
+        _actionIcon = Icons.PlayArrow;
         _actionTip = "";
         _sizeLong = "";
         _statusLong = "";
@@ -85,24 +85,24 @@ public sealed class DownloadRow : INotifyPropertyChanged
         // nothing matches. The ?? fallbacks below rely on that. A file with no extension gives "",
         // which is in no list.
         var k = Kinds.FirstOrDefault(k => k.Exts.Contains(ext));
-        return (k.Glyph ?? "\uE873", Services.ThemeManager.Hex(k.Color ?? "#9FB3C8"));
+        return (k.Glyph ?? Icons.Description, Services.ThemeManager.Hex(k.Color ?? "#9FB3C8"));
     }
 
     /// (extensiones, glifo, color)
     private static readonly (string[] Exts, string Glyph, string Color)[] Kinds =
     [
         ([ "mp4", "mkv", "webm", "avi", "mov", "m4v", "wmv", "flv", "mpg", "mpeg", "3gp", "ogv", "ts", "m3u8" ],
-            "\uE404", "#FF7A59"),
+            Icons.Movie, "#FF7A59"),
         ([ "mp3", "m4a", "aac", "flac", "wav", "ogg", "opus", "wma", "weba" ],
-            "\uE405", "#A78BFA"),
+            Icons.MusicNote, "#A78BFA"),
         ([ "zip", "rar", "7z", "tar", "gz", "tgz", "bz2", "xz", "zst", "iso", "img" ],
-            "\uEB2C", "#F5B931"),
+            Icons.FolderZip, "#F5B931"),
         ([ "pdf" ],
-            "\uE415", "#F05252"),
+            Icons.PictureAsPdf, "#F05252"),
         ([ "png", "jpg", "jpeg", "gif", "webp", "bmp", "svg", "avif", "heic", "ico", "tif", "tiff" ],
-            "\uE3F4", "#2DD4BF"),
+            Icons.Image, "#2DD4BF"),
         ([ "exe", "msi", "msix", "msu", "apk", "dmg", "deb", "rpm", "appimage" ],
-            "\uE66D", "#9FB3C8"),
+            Icons.Draft, "#9FB3C8"),
     ];
 
     private void UpdateKind(DownloadState state)
@@ -118,7 +118,7 @@ public sealed class DownloadRow : INotifyPropertyChanged
         // The brushes are rebuilt only when the glyph changes or on the first call. The tile
         // background starts out Transparent, so the first call always gets past this return even
         // though the default icon equals the fallback glyph.
-        if (!Change(ref _icon, k.Glyph ?? "\uE873", nameof(Icon)) && _tileBg != Brushes.Transparent) return;
+        if (!Change(ref _icon, k.Glyph ?? Icons.Description, nameof(Icon)) && _tileBg != Brushes.Transparent) return;
         var c = Services.ThemeManager.Hex(k.Color ?? "#9FB3C8");
         _tileFg = Services.ThemeManager.Frozen(c);
         _tileBg = Services.ThemeManager.Tint(c, 0.16);

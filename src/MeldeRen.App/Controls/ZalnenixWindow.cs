@@ -152,7 +152,7 @@ public class ZalnenixWindow : Window
 
         // The glyph switches with the state.
         if (GetTemplateChild("PART_MaxIcon") is TextBlock icon)
-            icon.Text = WindowState == WindowState.Maximized ? "\uE3E0" : "\uE3C6";
+            icon.Text = WindowState == WindowState.Maximized ? Icons.FilterNone : Icons.CropSquare;
     }
 
     /// <summary>

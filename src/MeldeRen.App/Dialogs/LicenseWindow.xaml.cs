@@ -44,7 +44,7 @@ public partial class LicenseWindow : ZalnenixWindow
         _copied.Tick += (_, _) =>
         {
             _copied.Stop();
-            Ui.SetIcon(CopyButton, "\uE14D");
+            Ui.SetIcon(CopyButton, Icons.ContentCopy);
             CopyButton.ClearValue(System.Windows.Controls.Control.ForegroundProperty);
         };
 
@@ -94,7 +94,7 @@ public partial class LicenseWindow : ZalnenixWindow
         var tone = r.IsPro ? "Brush.Acc" : "Brush.Warn";
         StatusRing.SetResourceReference(Border.BorderBrushProperty, tone);
         StatusIcon.SetResourceReference(TextBlock.ForegroundProperty, tone);
-        StatusIcon.Text = r.IsPro ? "\uE668" : "\uE645";
+        StatusIcon.Text = r.IsPro ? Icons.Check : Icons.PriorityHigh;
         Pill.SetResourceReference(Border.BackgroundProperty, r.IsPro ? "Brush.AccSoft" : "Brush.WarnSoft");
         PillText.SetResourceReference(TextBlock.ForegroundProperty, tone);
 
@@ -122,7 +122,7 @@ public partial class LicenseWindow : ZalnenixWindow
 
             // Swap to a check mark and accent color briefly so the copy is unmistakable,
             // then settle back to the neutral copy mark after a short beat.
-            Ui.SetIcon(CopyButton, "\uE668");
+            Ui.SetIcon(CopyButton, Icons.Check);
             CopyButton.SetResourceReference(System.Windows.Controls.Control.ForegroundProperty, "Brush.Acc");
             // Stopping before starting restarts the 1.5 s interval, so repeated clicks keep the
             // check mark up.

@@ -294,7 +294,7 @@ public partial class SchedulerWindow : ZalnenixWindow
     public sealed record QueueItem(DownloadQueue Queue, bool Running)
     {
         public string Name => Queue.Name + (Running ? Tr.T("  (en marcha)") : "");
-        public string Icon => Running ? "\uE1C4" : "\uE241";
+        public string Icon => Running ? Icons.PlayCircle : Icons.FormatListBulleted;
     }
 
     /// <summary>Fila de la lista «Archivos en la cola».</summary>

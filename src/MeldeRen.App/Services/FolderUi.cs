@@ -24,20 +24,20 @@ public static partial class FolderUi
     /// </summary>
     public static IReadOnlyList<(string Value, string Glyph, string Name)> IconChoices { get; } =
     [
-        ("", "\uE72C", Tr.T("Automático (por sus extensiones)")),
-        ("folder", "\uE2C7", Tr.T("Carpeta")),
-        ("movie", "\uE404", Tr.T("Video")),     // Movie
-        ("music", "\uE405", Tr.T("Música")),    // MusicNote
-        ("docs", "\uE873", Tr.T("Documentos")),     // Description
-        ("zip", "\uEB2C", Tr.T("Comprimidos")),    // FolderZip
-        ("apps", "\uE66D", Tr.T("Programas")),    // Apps
-        ("image", "\uE3F4", Tr.T("Imágenes")),     // Photo
-        ("pdf", "\uE415", Tr.T("PDF")),         // PictureAsPdf
-        ("receipt", "\uEF6E", Tr.T("Facturas")),     // ReceiptLong
-        ("code", "\uE86F", Tr.T("Código")),      // Code
-        ("work", "\uEA4B", Tr.T("Trabajo")),     // Work
-        ("star", "\uEA0B", Tr.T("Importante")), // Star
-        ("label", "\uE893", Tr.T("Etiqueta")),    // Label
+        ("", Icons.Category, Tr.T("Automático (por sus extensiones)")),
+        ("folder", Icons.Folder, Tr.T("Carpeta")),
+        ("movie", Icons.Movie, Tr.T("Video")),
+        ("music", Icons.MusicNote, Tr.T("Música")),
+        ("docs", Icons.Description, Tr.T("Documentos")),
+        ("zip", Icons.FolderZip, Tr.T("Comprimidos")),
+        ("apps", Icons.Draft, Tr.T("Programas")),
+        ("image", Icons.Image, Tr.T("Imágenes")),
+        ("pdf", Icons.PictureAsPdf, Tr.T("PDF")),
+        ("receipt", Icons.ReceiptLong, Tr.T("Facturas")),
+        ("code", Icons.Code, Tr.T("Código")),
+        ("work", Icons.Science, Tr.T("Trabajo")),
+        ("star", Icons.Bolt, Tr.T("Importante")),
+        ("label", Icons.Label, Tr.T("Etiqueta")),
     ];
 
     /// <summary>El icono de una carpeta: el que eligió la persona o, en automático, en función de sus
@@ -53,12 +53,12 @@ public static partial class FolderUi
         bool Has(params string[] e) => exts.Any(x => e.Contains(x, StringComparer.OrdinalIgnoreCase));
         // Order decides ties: a folder holding both mp4 and zip gets the video glyph because video
         // is tested first.
-        return Has("mp4", "mkv", "webm", "avi") ? "\uE404"
-             : Has("mp3", "flac", "m4a", "wav") ? "\uE405"
-             : Has("zip", "rar", "7z") ? "\uEB2C"
-             : Has("exe", "msi", "apk") ? "\uE66D"
-             : Has("pdf", "doc", "docx", "xlsx") ? "\uE873"
-             : Has("jpg", "png", "webp") ? "\uE3F4" : "\uE2C7"; // Photo : Folder
+        return Has("mp4", "mkv", "webm", "avi") ? Icons.Movie
+             : Has("mp3", "flac", "m4a", "wav") ? Icons.MusicNote
+             : Has("zip", "rar", "7z") ? Icons.FolderZip
+             : Has("exe", "msi", "apk") ? Icons.Draft
+             : Has("pdf", "doc", "docx", "xlsx") ? Icons.Description
+             : Has("jpg", "png", "webp") ? Icons.Image : Icons.Folder;
     }
 
     /// <summary>El color del icono según el tema claro u oscuro; null si la carpeta no tiene un color
