@@ -18,7 +18,6 @@ public static class ToolService
     private const string FfmpegUrl = "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip";
     private const string FfmpegVersionUrl = "https://www.gyan.dev/ffmpeg/builds/release-version";
     private const string FfmpegSha256Url = "https://www.gyan.dev/ffmpeg/builds/ffmpeg-release-essentials.zip.sha256";
-    private const string YtDlpExeUrl = "https://github.com/yt-dlp/yt-dlp/releases/latest/download/yt-dlp.exe";
     private const string YtDlpSumsUrl = "https://github.com/yt-dlp/yt-dlp/releases/latest/download/SHA2-256SUMS";
     private const string YtDlpLatestApi = "https://api.github.com/repos/yt-dlp/yt-dlp/releases/latest";
 
@@ -138,7 +137,7 @@ public static class ToolService
                 // The sum is fetched before the download. If it cannot be read,
                 // InvalidDataException is thrown and nothing is downloaded.
                 string? expected = await PublishedSha256Async(tool, ct);
-                await DownloadAsync(tool == Tool.Ffmpeg ? FfmpegUrl : YtDlpExeUrl, temp, progress, ct);
+                await DownloadAsync(tool == Tool.Ffmpeg ? FfmpegUrl : YtDlp.DownloadUrl, temp, progress, ct);
 
                 progress?.Report((null, Tr.T("Verificando…")));
                 string actual;
