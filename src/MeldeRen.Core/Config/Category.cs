@@ -1,8 +1,8 @@
 namespace MeldeRen.Core.Config;
 
 /// <summary>
-/// Tek kural: bir uzantı listesi + klasör.
-/// Sınıflandırıcı koşullara (zaman, boyut, site, ad, kaynak) göre süzer.
+/// Una regla: una lista de extensiones y una carpeta.
+/// El clasificador filtra por condiciones (hora, tamaño, sitio, nombre, origen).
 /// </summary>
 public sealed record Category(string Name, string Folder, IReadOnlyList<string> Extensions)
 {
@@ -23,12 +23,12 @@ public sealed record Category(string Name, string Folder, IReadOnlyList<string> 
 
     public SubfolderBy Subfolder { get; init; }
     public Guid? QueueId { get; init; }
-    // 0 = sınır yok.
+    // 0 = sin límite.
     public int SpeedLimitKBps { get; init; }
     public string? Tag { get; init; }
     public bool OpenFolderWhenDone { get; init; }
 
-    // Koşul tarafı: gün/saat/site/boyut/ad/kaynak.
+    // Lado de las condiciones: día/hora/sitio/tamaño/nombre/origen.
     public bool UsesProConditions
     {
         get
@@ -41,7 +41,7 @@ public sealed record Category(string Name, string Folder, IReadOnlyList<string> 
         }
     }
 
-    // Eylem tarafı: alt klasör/kuyruk/hız/etiket/bitince aç.
+    // Lado de las acciones: subcarpeta/cola/velocidad/etiqueta/abrir al terminar.
     public bool UsesProActions
     {
         get
@@ -60,7 +60,7 @@ public sealed record Category(string Name, string Folder, IReadOnlyList<string> 
     }
 
     /// <summary>
-    /// Kural bir uzantı ya da en az bir koşul taşıyorsa true.
+    /// True si la regla lleva una extensión o al menos una condición.
     /// </summary>
     public bool HasConditions => Extensions.Count > 0 || UsesProConditions;
 }

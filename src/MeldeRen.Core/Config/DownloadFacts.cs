@@ -1,10 +1,10 @@
 namespace MeldeRen.Core.Config;
 
 /// <summary>
-/// Sınıflandırıcıya verilen gerçekler — ağ/UI'dan habersiz.
-/// Size: bilinmiyorsa null.
-/// Now: çağıran verir (testler için).
-/// Page: indirmenin başladığı sayfa; yoksa null.
+/// Los datos que recibe el clasificador, sin saber de la red ni de la interfaz.
+/// Size: null si no se sabe.
+/// Now: lo da quien llama (para las pruebas).
+/// Page: la página donde empezó la descarga; null si no hay.
 /// </summary>
 public sealed record DownloadFacts(
     string FileName, Uri Url, long? Size, DownloadSource Source, DateTime Now, Uri? Page = null);

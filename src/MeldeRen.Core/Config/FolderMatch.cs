@@ -1,6 +1,6 @@
 namespace MeldeRen.Core.Config;
 
 /// <summary>
-/// Sonuçta seçilen tek bir kategori kuralı: hangi klasör ve neden seçildi.
+/// La regla de categoría elegida al final: qué carpeta y por qué se eligió.
 /// </summary>
 public sealed record FolderMatch(Category Category, string Folder, string Reason);
