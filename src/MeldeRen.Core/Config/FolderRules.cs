@@ -98,8 +98,8 @@ public static class FolderRules
         // 05:59 but not 12:00. From is inclusive and to is exclusive, so equal bounds match
         // nothing.
         if (from is { } a && to is { } b) return a <= b ? t >= a && t < b : t >= a || t < b;
-        if (from is { } a2) return t >= a2;
-        if (to is { } b2) return t < b2;
+        if (from is { } start) return t >= start;
+        if (to is { } end) return t < end;
         return true;
     }
 
