@@ -591,10 +591,10 @@ public partial class App : Application
         return IsPro;
     }
 
-    public void Notify(ToastKind kind, string title, string? body = null, string? body2 = null, Action? onClick = null)
+    public void Notify(ToastKind kind, string title, string? body = null, string? detail = null, Action? onClick = null)
     {
         // Los avisos son globales: se ven estés donde estés.
-        Toasts.Show(kind, title, body, body2, onClick);
+        Toasts.Show(kind, title, body, detail, onClick);
     }
 
     public void ShowMainWindow()

@@ -14,7 +14,7 @@ public static class Toasts
 {
     private static readonly List<Window> Open = [];
 
-    public static void Show(ToastKind kind, string title, string? body = null, string? body2 = null, Action? onClick = null)
+    public static void Show(ToastKind kind, string title, string? body = null, string? detail = null, Action? onClick = null)
     {
         var (glyph, brush) = kind switch
         {
@@ -29,7 +29,7 @@ public static class Toasts
         icon.SetResourceReference(TextBlock.ForegroundProperty, brush);
         var texts = new StackPanel();
         texts.Children.Add(new TextBlock { Text = title, FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-        foreach (var line in new[] { body, body2 }.Where(l => !string.IsNullOrEmpty(l)))
+        foreach (var line in new[] { body, detail }.Where(l => !string.IsNullOrEmpty(l)))
         {
             var t = new TextBlock { Text = line, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 2, 0, 0) };
             t.SetResourceReference(FrameworkElement.StyleProperty, "Muted");
